@@ -238,7 +238,7 @@ public class BootMap : Panel
         if (keys == "") return false;
         var tok = Tokens(region).ToList();
         var full = region.ToLowerInvariant();
-        foreach (var k in keys.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var k in keys.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()))
         {
             // Keys of four characters or fewer must equal a whole token, so "lk" matches "lk_a"
             // but not "bulk"; longer keys match as an ordinal substring of the lowercased name.

@@ -292,18 +292,18 @@ public static class SpecFetcher
         string gs = Norm(section);
         // Cocokkan nama item (atau class+item) PERSIS lebih dulu; kecocokan parsial hanya dipakai
         // bila tidak ada yang persis.
-        var hits = SpecSheet.Items.Where(p => Norm(p.item) == gi
-                                          || Norm(p.cls + p.item) == gi).ToList();
+        var hits = SpecSheet.Items.Where(p => Norm(p.Item) == gi
+                                          || Norm(p.Section + p.Item) == gi).ToList();
         // The partial fallback needs more than 4 normalized characters, so a short name like "ram"
         // cannot match many items.
-        if (hits.Count == 0) hits = SpecSheet.Items.Where(p => gi.Length > 4 && Norm(p.item).Contains(gi)).ToList();
+        if (hits.Count == 0) hits = SpecSheet.Items.Where(p => gi.Length > 4 && Norm(p.Item).Contains(gi)).ToList();
         if (hits.Count == 0) return "";
         // Among several hits, the one whose class matches the given section wins; otherwise the
         // first in sheet order.
-        var hit = hits.FirstOrDefault(p => gs != "" && Norm(p.cls) == gs);
+        var hit = hits.FirstOrDefault(p => gs != "" && Norm(p.Section) == gs);
         // A default tuple has a null item, which means no class match was found.
-        if (hit.item is null) hit = hits[0];
-        return SpecSheet.Key(hit.cls, hit.item);
+        if (hit.Item is null) hit = hits[0];
+        return SpecSheet.Key(hit.Section, hit.Item);
     }
 
     static string Trunc(string s, int n) => s.Length <= n ? s : s[..n];

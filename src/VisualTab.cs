@@ -203,9 +203,9 @@ public class VisualTab : UserControl
                         // from the most significant bit down.
                         using var br = new SolidBrush(((bval >> b) & 1) == 1 ? VisualTab.On : Color.FromArgb(45, 45, 52));
                         g.FillRectangle(br, bitX, py, 12, 12);
-                        // Stops drawing a row once it reaches Max + bitW × 13 and resets the
-                        // position for the next row.
-                        if (++bitX >= Max + bitW * 13) { bitX = Max; break; }
+                        // Advances one cell pitch (bitW) per bit; stops drawing a row once it
+                        // reaches Max + bitW × 13 and resets the position for the next row.
+                        if ((bitX += bitW) >= Max + bitW * 13) { bitX = Max; break; }
                     }
                 py += 15;
             }
