@@ -17,21 +17,37 @@ internal static class Ui
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
     }
 
+    /// <summary>
+    /// One UI thread for the whole run: Mono's Windows Forms marshals posted continuations to the
+    /// thread that made its first synchronization context, so that thread must live on.
+    /// </summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
+
+    private static readonly Thread Loop = StartLoop();
+
+    private static Thread StartLoop()
+    {
+        var t = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var a in Work.GetConsumingEnumerable()) a();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        return t;
+    }
+
     public static void Run(Action body)
     {
         Exception? err = null;
-        var t = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
-            try
-            {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                body();
-            }
+            try { body(); }
             catch (Exception e) { err = e; }
+            finally { done.Set(); }
         });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
+        done.Wait();
         if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
     }
 

@@ -1,0 +1,31 @@
+using System.Diagnostics;
+
+namespace AtlasDecompiler.Tests;
+
+/// <summary>A GPT dump made by make_dump.py, and stubs/ first on PATH as the README's start command has it.</summary>
+public sealed class DumpFixture
+{
+    public static readonly string Repo = FindRepo();
+    public readonly string Dir = Directory.CreateDirectory(Path.Combine(Ui.Home, "dump-" + Guid.NewGuid().ToString("N")[..6])).FullName;
+    public string Image => Path.Combine(Dir, "user_area.img");
+
+    public DumpFixture() : this("vivo", "V2333") { }
+
+    internal DumpFixture(string brand, string model)
+    {
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        var stubs = Path.Combine(Repo, "stubs");
+        if (!path.StartsWith(stubs)) Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+        var script = Path.Combine(Repo, "tests", "AtlasDecompiler.Tests", "make_dump.py");
+        using var p = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" \"{Image}\" --brand {brand} --model {model}") { UseShellExecute = false })!;
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+    }
+
+    private static string FindRepo()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent!;
+        return d.FullName;
+    }
+}
