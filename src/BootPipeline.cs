@@ -145,7 +145,8 @@ public class BootPipeline : Control
             y += 48;
         }
 
-        string state = _stage >= Order.Length ? "SELESAI — semua tahap terbaca" : (Running ? "berjalan: " : "jeda: ") + Order[_stage];
+        string state = _stage >= Order.Length ? "SELESAI — semua tahap terbaca"
+            : Running ? "berjalan: " + Order[_stage] : _last == 0 ? "siap — ▶ JALANKAN" : "jeda: " + Order[_stage];
         g.DrawString($"{state}   offset 0x{_offset:X8}   {_last:N0} byte/langkah" + (RealSpeed ? "  (kecepatan sebenarnya)" : ""),
             smallF, Brushes.Silver, 12, y + 4);
         int show = Math.Min(_last, 16);

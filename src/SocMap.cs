@@ -70,6 +70,9 @@ public class SocMap : Panel
 
     public int BusBits => _soc.BusBits;
 
+    /// <summary>Nama chip aktif (VisualTab menampilkannya di baris status), bukan nama kendali.</summary>
+    public new string Name => _soc.Name;
+
     /// <summary>Info storage yang tampil di visualizer (NAND / eMMC / UFS) + laju teoretis per bus.</summary>
     public (string Kind, int BitsPerTransfer, string MinRate, string MaxRate, string Detail) StorageSpec()
     {

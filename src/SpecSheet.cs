@@ -292,7 +292,7 @@ public sealed class SpecSheet : Panel
             // all of it.
             _tip.SetToolTip(_vals[k], v == "—" ? $"{sec} · {item} (belum ada nilai)" : v);
         }
-        _src.Text = $"{filled}/{Items.Length} item terisi";
+        _src.Text = $"{filled}/{Items.Length} item terisi" + (source == "" ? "" : " — " + source);
         _src.ForeColor = filled > 0 ? Acc : Color.FromArgb(150, 160, 175);
         _src.Cursor = Cursors.Hand;   // klik membuka pengaturan kunci AI
         QueueRelayout();              // nilai bisa lebih panjang dari perkiraan awal
