@@ -239,6 +239,8 @@ internal static class Updater
 			};
 			Application.Run(form);
 		});
+		// A background thread, so the progress window never keeps the process alive once the program exits.
+		w.IsBackground = true;
 		w.SetApartmentState(ApartmentState.STA);
 		w.Start();
 		string s = await tcs.Task;
