@@ -92,6 +92,25 @@ internal static class Ui
         return b;
     }
 
+    /// <summary>Answers the next file or folder dialog with the path, as a user would choose it.</summary>
+    public static void Answer(string path)
+    {
+        var t = new System.Windows.Forms.Timer { Interval = 50 };
+        t.Tick += (_, _) =>
+        {
+            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm");
+            if (form == null) return;
+            t.Stop();
+            var dialog = form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form);
+            if (dialog is FolderBrowserDialog fb) { fb.SelectedPath = path; form.DialogResult = DialogResult.OK; return; }
+            // A file is typed into the file name box and opened, as the user does.
+            T Field<T>(string name) => (T)typeof(FileDialog).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(dialog)!;
+            Field<ComboBox>("fileNameComboBox").Text = path;
+            Field<Button>("openSaveButton").PerformClick();
+        };
+        t.Start();
+    }
+
     /// <summary>Chooses files into MainForm's slots the way the slot buttons do.</summary>
     public static void Choose(MainForm f, params (string slot, string path)[] files)
     {
