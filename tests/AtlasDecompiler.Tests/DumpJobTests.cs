@@ -133,7 +133,7 @@ public class DumpJobTests : IClassFixture<DumpFixture>
     {
         var slow = Directory.CreateDirectory(Path.Combine(_dump.Dir, "slow")).FullName;
         File.WriteAllText(Path.Combine(slow, "emmctool"), "#!/bin/sh\nsleep 60\n");
-        Syscall(Path.Combine(slow, "emmctool"));
+        MakeExecutable(Path.Combine(slow, "emmctool"));
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", slow + Path.PathSeparator + path);
         try
@@ -148,7 +148,7 @@ public class DumpJobTests : IClassFixture<DumpFixture>
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }, analyze: false);
 
-    private static void Syscall(string file) => System.Diagnostics.Process.Start("chmod", "+x \"" + file + "\"")!.WaitForExit();
+    private static void MakeExecutable(string file) => System.Diagnostics.Process.Start("chmod", "+x \"" + file + "\"")!.WaitForExit();
 
     [Fact]
     public void WithNoFileEachCommandAsksForADump() => Ui.Run(() =>
