@@ -17,6 +17,7 @@ public class BootPipeline : Control
     private long _offset;               // posisi baca di file tahap aktif
     private byte[] _buf = new byte[512];
     private int _last;                  // jumlah byte langkah terakhir
+    private bool _running;              // dari Run() sampai Stop(), juga setelah semua tahap habis dibaca
 
     /// <summary>(offset di file, buffer, jumlah byte) — dipicu tiap langkah.</summary>
     public event Action<long, byte[], int>? BytesRead;
@@ -42,11 +43,12 @@ public class BootPipeline : Control
     /// <summary>ms per langkah; berlaku juga saat sedang berjalan (slider kecepatan).</summary>
     public int Interval { get => _t.Interval; set => _t.Interval = Math.Max(1, value); }
 
-    public bool Running => _t.Enabled;
+    public bool Running => _running;
 
-    /// <summary>Pasang file ke slot; slot yang sama diganti filenya dan dibaca dari awal.</summary>
+    /// <summary>Pasang file ke slot; hanya file yang diganti dibaca dari awal, file yang sama tetap di posisinya.</summary>
     public void Bind(string slot, string path)
     {
+        if (_files.TryGetValue(slot, out var old) && old == path) return;
         _files[slot] = path;
         _read[slot] = 0;
         if (_stage < Order.Length && Order[_stage].Equals(slot, StringComparison.OrdinalIgnoreCase)) _offset = 0;
@@ -56,19 +58,21 @@ public class BootPipeline : Control
     /// <summary>Jalan dari posisi terakhir; bila semua tahap sudah habis dibaca, mulai lagi dari BOOT1.</summary>
     public void Run()
     {
-        if (_files.Count == 0) return;
         if (_stage >= Order.Length)
         {
             _stage = 0; _offset = 0;
             foreach (var s in _files.Keys.ToList()) _read[s] = 0;
         }
+        _running = true;
         _t.Start();
+        Invalidate();
     }
 
-    public void Stop() { _t.Stop(); Invalidate(); }
+    public void Stop() { _running = false; _t.Stop(); Invalidate(); }
 
     private void Step()
     {
+        if (_files.Count == 0) return;   // belum ada file: tunggu sampai slot dipilih
         int want = RealSpeed ? (int)Math.Min(64L << 20, (long)(RealBps * Interval / 1000)) : Math.Max(1, Chunk);
         if (_buf.Length < want) _buf = new byte[want];
         while (_stage < Order.Length)
@@ -97,7 +101,8 @@ public class BootPipeline : Control
             // file habis (atau slot kosong) → lanjut ke tahap berikutnya
             _stage++; _offset = 0;
         }
-        Stop();
+        // semua tahap habis dibaca: timer berhenti, tetap "berjalan" (SELESAI) sampai Stop()
+        _t.Stop(); Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)

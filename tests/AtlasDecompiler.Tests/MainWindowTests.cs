@@ -3,13 +3,13 @@ namespace AtlasDecompiler.Tests;
 public class MainWindowTests
 {
     [Fact]
-    public void MainWindowOpensWithItsEightTabs()
+    public void MainWindowOpensWithItsTabsInOrder()
     {
         Ui.Run(() =>
         {
             using var f = new MainForm();
             f.Show();
-            Ui.Pump(() => f.IsHandleCreated);
+            Assert.True(Ui.Pump(() => f.IsHandleCreated));
             var tabs = Ui.All(f).OfType<TabControl>().Single();
             Assert.Equal(new[] { "C SOURCE", "LOG", "BELAJAR", "INSPECT", "BOOT MAP", "HAL", "BOX SIMULATOR", "VISUALISASI", "PENGATURAN" },
                 tabs.TabPages.Cast<TabPage>().Select(t => t.Text));
@@ -47,29 +47,59 @@ public class MainWindowTests
     }
 
     [Fact]
-    public void PipelineStreamsTheBoundFilesInBootOrderAndStops()
+    public void PipelineButtonStreamsTheFilesInBootOrderPausesAndStartsAgain()
     {
         var dir = Directory.CreateDirectory(Path.Combine(Ui.Home, "pipe")).FullName;
         var user = Enumerable.Range(0, 700).Select(i => (byte)(i * 7)).ToArray();
-        var boot1 = Enumerable.Range(0, 1300).Select(i => (byte)i).ToArray();
+        var boot1 = Enumerable.Range(0, 1000000).Select(i => (byte)i).ToArray();
         File.WriteAllBytes(Path.Combine(dir, "userdata.img"), user);
         File.WriteAllBytes(Path.Combine(dir, "boot1.bin"), boot1);
+        File.WriteAllBytes(Path.Combine(dir, "ext_csd.bin"), new byte[512]);
         Ui.Run(() =>
         {
             using var f = new MainForm();
             f.Show();
-            // Chosen in the other order: the pipeline goes by boot order, not by choice.
-            Ui.Choose(f, ("USER_AREA", Path.Combine(dir, "userdata.img")), ("BOOT1", Path.Combine(dir, "boot1.bin")));
             var vis = Ui.Get<VisualTab>(f, "_vis");
             var pipe = Ui.Get<BootPipeline>(vis, "_pipe");
+            var stat = Ui.Get<Label>(vis, "_stat");
+            // With no file yet the button still pauses what it started.
+            var run = Ui.Click(vis, "▶ JALANKAN");
+            Assert.Equal("⏸ JEDA", run.Text);
+            Ui.Click(vis, "⏸ JEDA");
+            Assert.Equal("▶ JALANKAN", run.Text);
+
+            // Chosen in the other order: the pipeline goes by boot order, not by choice.
+            Ui.Choose(f, ("USER_AREA", Path.Combine(dir, "userdata.img")), ("BOOT1", Path.Combine(dir, "boot1.bin")));
             var got = new List<byte>();
             var offsets = new List<long>();
             pipe.BytesRead += (off, buf, n) => { offsets.Add(off); got.AddRange(buf.Take(n)); };
-            var run = Ui.Click(vis, "▶ JALANKAN");
-            Assert.Equal("⏸ JEDA", run.Text);
-            Assert.True(Ui.Pump(() => !pipe.Running));
+            // KECEPATAN SEBENARNYA at 1 ms: one step moves RealBps × 1 ms.
+            Ui.Get<ComboBox>(vis, "_mode").SelectedIndex = 1;
+            Ui.Get<TrackBar>(vis, "_speed").Value = 0;
+            Ui.Click(vis, "▶ JALANKAN");
+            var timer = Ui.Get<System.Windows.Forms.Timer>(pipe, "_t");
+            Assert.True(Ui.Pump(() => !timer.Enabled));
             Assert.Equal(boot1.Concat(user), got);
-            Assert.Equal(new long[] { 0, 512, 1024, 0, 512 }, offsets);
+            long step = (long)(pipe.RealBps / 1000);
+            Assert.Equal(new long[] { 0, step, 2 * step, 0 }, offsets);
+            // Every stage read: the button still pauses, and the next run starts at BOOT1 again.
+            Assert.Equal("⏸ JEDA", run.Text);
+            Ui.Click(vis, "⏸ JEDA");
+            Assert.Equal(("▶ JALANKAN", "jeda."), (run.Text, stat.Text));
+
+            offsets.Clear();
+            Ui.Get<ComboBox>(vis, "_mode").SelectedIndex = 0;
+            Ui.Get<NumericUpDown>(vis, "_step").Value = 128;
+            Ui.Click(vis, "▶ JALANKAN");
+            Assert.True(Ui.Pump(() => offsets.Count >= 2));
+            Ui.Click(vis, "⏸ JEDA");
+            // Choosing another file rebinds BOOT1 with the same path: its reading goes on where it paused.
+            Ui.Choose(f, ("EXT_CSD", Path.Combine(dir, "ext_csd.bin")));
+            int paused = offsets.Count;
+            Ui.Click(vis, "▶ JALANKAN");
+            Assert.True(Ui.Pump(() => offsets.Count > paused));
+            Ui.Click(vis, "⏸ JEDA");
+            Assert.Equal(Enumerable.Range(0, offsets.Count).Select(i => 128L * i), offsets);
         });
     }
 }

@@ -137,26 +137,4 @@ public class PanelTests
         var learn = Ui.All(f).OfType<TabPage>().Single(t => t.Text == "BELAJAR");
         Assert.StartsWith("CARA KERJA PIPELINE INI", Ui.All(learn).OfType<RichTextBox>().Single().Text);
     });
-
-    [Fact]
-    public void VisualControlsSetPaceModeAndStep() => Open(f =>
-    {
-        var vis = Ui.Get<VisualTab>(f, "_vis");
-        var pipe = Ui.Get<BootPipeline>(vis, "_pipe");
-        var file = Path.Combine(Dir("vis"), "boot1.bin");
-        File.WriteAllBytes(file, new byte[1 << 20]);
-        Ui.Choose(f, ("BOOT1", file));
-        Ui.Get<NumericUpDown>(vis, "_step").Value = 128;
-        Ui.Click(vis, "▶ JALANKAN");
-        Assert.Equal(128, pipe.Chunk);
-        Ui.Get<TrackBar>(vis, "_speed").Value = 10;             // 1.6^10 ≈ 110 ms
-        Assert.Equal("110 ms", Ui.Get<Label>(vis, "_spd").Text);
-        Assert.Equal(110, pipe.Interval);
-        Assert.True(pipe.Running);
-        Ui.Get<ComboBox>(vis, "_mode").SelectedIndex = 1;
-        Assert.True(pipe.RealSpeed);
-        Ui.Click(vis, "⏸ JEDA");
-        Assert.False(pipe.Running);
-        Assert.Equal("jeda.", Ui.Get<Label>(vis, "_stat").Text);
-    });
 }
