@@ -236,14 +236,14 @@ internal static class Updater
 				{
 					tcs.TrySetResult(null);
 				}
+				form.Close();
 			};
 			Application.Run(form);
 		});
-		// A background thread, so the progress window never keeps the process alive once the program exits.
-		w.IsBackground = true;
 		w.SetApartmentState(ApartmentState.STA);
 		w.Start();
 		string s = await tcs.Task;
+		await Task.Run(w.Join);
 		if (s != null)
 		{
 			RunSetup(s);
