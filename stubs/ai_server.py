@@ -23,10 +23,11 @@ def devices():
 
 
 def find(text):
-    """The data file's device whose market name or one of whose model codes the text names."""
+    """The data file's device whose market name or one of whose model codes the text names; a code
+    also stands at the start of a longer model code (sm-a155 in SM-A155F)."""
     t = text.lower()
     for d in devices():
-        if d["name"].lower() in t or any(re.search(r"(?<![a-z0-9])" + re.escape(c) + r"(?![a-z0-9])", t) for c in d["codes"]):
+        if d["name"].lower() in t or any(re.search(r"(?<![a-z0-9])" + re.escape(c), t) for c in d["codes"]):
             return d
     return None
 
@@ -40,7 +41,7 @@ def spec_lines(q):
     return "\n".join(f"{it}: {specs.get(it.lower(), '-')}" for it in items)
 
 
-REGION = re.compile(r"[├└]─ (\S+)\s+@0x([0-9A-F]+)\s+([\d,]+) B\s+(\S+)\s+(\S+)\s+magic (.*)")
+REGION = re.compile(r"[├└]─ (.+?)\s+@0x([0-9A-F]+)\s+([\d,]+) B\s+(\S+)\s+(\S+)\s+magic (.*)")
 KIND_TEXT = {
     "bootimg": "Android boot image: kernel + ramdisk (+ dtb) — isi tahap KERNEL di rantai boot",
     "preloader": "bootloader tahap awal (preloader/SBL) yang dijalankan boot ROM",
@@ -55,7 +56,7 @@ def analysis(q):
     regs = [dict(zip(("name", "off", "size", "kind", "fs", "magic"), m.groups())) for m in REGION.finditer(q)]
     table = re.search(r"partition table: (.+)", q)
     ent = re.search(r"entropy ([\d.]+)", q)
-    vendor = re.search(r"\[vendor\] (\S+) \((\d+)%.*?chip: (\S+)", q)
+    vendor = re.search(r"\[vendor\] (.+?) \((\d+)%.*?chip: (\S+)", q)
     arch = re.search(r"\b(arm64|aarch64|armv7|arm|mips64|mips|x86_64|x86)\b", q)
     out = ["1. ISI DUMP"]
     out.append(f"   • tabel partisi: {table.group(1) if table else 'tidak terlihat di data'}")
@@ -80,7 +81,7 @@ def analysis(q):
         if r["kind"] == "bootimg": nxt.append(f"   • {r['name']}: UNPACK-BOOT lalu DECOMPILE kernel-nya (centang BOOT.IMG)")
         elif r["kind"] in ("elf", "dhtb"): nxt.append(f"   • {r['name']}: SCAN → DECOMPILE (jenis {r['kind'].upper()})")
         elif r["kind"] == "preloader": nxt.append(f"   • {r['name']}: decompile sebagai RAW — isi arch, base dan entry")
-        elif r["kind"] == "filesystem" and r["fs"] == "ext4": nxt.append(f"   • {r['name']}: LS / TREE, carve build.prop dan library .so")
+        elif r["kind"] == "filesystem" and r["fs"] in ("ext2", "ext3", "ext4"): nxt.append(f"   • {r['name']}: LS / TREE, carve build.prop dan library .so")
     out += nxt or ["   • target decompile/carve tidak terlihat di data"]
     return "\n".join(out)
 

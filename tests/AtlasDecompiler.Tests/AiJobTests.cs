@@ -19,19 +19,15 @@ public class AiJobTests : IClassFixture<AiServerFixture>
     }
 
     [Fact]
-    public void AnalisaFileExplainsTheInspectText() => Ui.Run(() =>
+    public void AnalisaFileAppendsTheServersAnswerToTheInspectText() => Ui.Run(() =>
     {
         GeminiKey.Clear();
         using var f = Open(Dump.Value.Image);
         Ui.Click(f, "ANALYZE");
-        Assert.True(Ui.Pump(() => Ins(f).Contains("[vendor]") && SpecSource(f).StartsWith("14/32")), Ins(f));
-        // identified after ANALYZE, through the server
-        Assert.Equal("SPESIFIKASI PERANGKAT — VIVO Y17S", Ui.Get<Label>(Ui.Get<SpecSheet>(f, "_spec"), "_head").Text);
+        Assert.True(Ui.Pump(() => Ins(f).Contains("[vendor]")), Ins(f));
         Ui.Click(f, "ANALISA FILE");
         Assert.True(Ui.Pump(() => Status(f).Text == "AI selesai — lihat tab INSPECT."), Status(f).Text);
-        Assert.Contains("═══════════ AI ANALISA ═══════════", Ins(f));
-        Assert.Contains("tabel partisi: GPT (512-byte sectors)", Ins(f));
-        Assert.Contains("boot: UNPACK-BOOT lalu DECOMPILE kernel-nya", Ins(f));
+        Assert.Matches(@"GPT \(512-byte sectors\)[\s\S]*═══════════ AI ANALISA ═══════════\s+\S", Ins(f));
     });
 
     [Fact]

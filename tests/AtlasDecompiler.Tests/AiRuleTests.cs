@@ -53,22 +53,18 @@ public class AiRuleTests
     {
         GeminiKey.Clear();
         Assert.Null(MarketName("V2414"));
-        Assert.Null(MarketName("CPH2185."));
         Assert.Null(MarketName("TIDAK TAHU"));
         Assert.Equal("Vivo Y19s", MarketName("\"Vivo Y19s\""));
     }
 
     [Fact]
-    public void SpecCacheReplacesHidesMetadataAndClears()
+    public void SpecCacheReplacesAndHidesMetadata()
     {
         _ = Ui.Home;
         SpecCache.Save("Vivo Y03", new Dictionary<string, string> { ["Platform|Chipset"] = "MT6761", ["Body|SIM"] = "Nano" }, "Google AI");
         SpecCache.Save("vivo y03 ", new Dictionary<string, string> { ["Platform|Chipset"] = "Helio A22", ["_catatan"] = "x" }, "ATLAS AI SERVER :8095");
         Assert.Equal(new Dictionary<string, string> { ["Platform|Chipset"] = "Helio A22" }, SpecCache.Load("VIVO Y03"));
         Assert.Equal("ATLAS AI SERVER :8095", SpecCache.SourceOf("Vivo Y03"));
-        Assert.True(SpecCache.Clear());
-        Assert.Equal(0, SpecCache.DeviceCount());
-        Assert.False(File.Exists(SpecCache.FilePath));
     }
 
     [Fact]

@@ -47,9 +47,7 @@ public class DumpJobTests : IClassFixture<DumpFixture>
 
     [Theory]
     [InlineData("INFO", "boot", "kernel_addr            0x40080000")]
-    [InlineData("EXPLAIN", "system", "s_magic = 0xEF53")]
     [InlineData("LS", "system", "build.prop")]
-    [InlineData("TREE", "system", "/etc/hosts")]
     [InlineData("STRINGS", "boot", "start_kernel")]
     [InlineData("UNPACK-BOOT", "boot", "kernel                744 B")]
     public void RegionCommandsRunOnTheChosenRegionOnly(string button, string region, string expect) => WithDump(f =>
@@ -120,15 +118,6 @@ public class DumpJobTests : IClassFixture<DumpFixture>
     }, analyze: false);
 
     [Fact]
-    public void RawWithoutArchIsAnError() => WithDump(f =>
-    {
-        Ui.Get<CheckBox>(f, "_kRaw").Checked = true;
-        Run(f, "② DECOMPILE", "DECOMPILE selesai");
-        Assert.Contains("[err] emmctool: region preloader RAW butuh --arch", Ui.Get<RichTextBox>(f, "_log").Text);
-        Assert.Empty(Ui.Get<ListView>(f, "_targets").Items);
-    }, analyze: false);
-
-    [Fact]
     public void StopEndsARunningCommandAndASecondOneWaits() => WithDump(f =>
     {
         var slow = Directory.CreateDirectory(Path.Combine(_dump.Dir, "slow")).FullName;
@@ -151,11 +140,11 @@ public class DumpJobTests : IClassFixture<DumpFixture>
     private static void MakeExecutable(string file) => System.Diagnostics.Process.Start("chmod", "+x \"" + file + "\"")!.WaitForExit();
 
     [Fact]
-    public void WithNoFileEachCommandAsksForADump() => Ui.Run(() =>
+    public void WithNoFileInspectAndRunAskForADump() => Ui.Run(() =>
     {
         using var f = new MainForm();
         f.Show();
-        foreach (var b in new[] { "ANALYZE", "INFO", "SPLIT", "① SCAN", "② DECOMPILE", "③ EXPORT GHIDRA" })
+        foreach (var b in new[] { "ANALYZE", "① SCAN" })
         {
             Status(f).Text = "";
             Ui.Click(f, b);

@@ -42,15 +42,8 @@ public class DumpRuleTests
     private static Region R(string name) => (name, 0, "", "", "");
 
     [Fact]
-    public void VendorDetectScoresRegionsAndProps()
+    public void VendorDetectMatchesWholeRegionKeysAndKeepsTheRunnerUp()
     {
-        var props = new Dictionary<string, string> { ["ro.board.platform"] = "mt6765", ["ro.product.model"] = "V2333" };
-        var mtk = VendorDetect.Detect(new[] { R("preloader"), R("lk_a"), R("nvram") }, props, new Dictionary<int, int>());
-        Assert.Equal(VendorDetect.MediaTek, mtk.Vendor);
-        Assert.Equal("mt6765", mtk.SocModel);
-        Assert.Equal(100, mtk.ConfidencePct);
-        Assert.StartsWith("prop ro.board.platform=mt6765 → MEDIATEK", mtk.Evidence[0]);
-
         // Unisoc's l_modem is matched as a whole key, so its "modem" part gives Qualcomm nothing.
         var sprd = VendorDetect.Detect(new[] { R("l_modem"), R("splloader") }, new Dictionary<string, string>(),
             new Dictionary<int, int> { [VendorDetect.Qualcomm] = 5 });

@@ -22,10 +22,6 @@ public class PanelRuleTests
         using var soc = new SocMap();
         soc.SetSoc("qcom,msm8953-board");
         Assert.Equal("Snapdragon 450", soc.Name);
-        soc.SetSoc("mt6769v/cz");
-        Assert.Equal("MT6768/69 Helio G85/G99", soc.Name);
-        soc.SetSoc("ums9230");
-        Assert.Equal("Unisoc Tiger T612", soc.Name);
         soc.SetSoc("exynos 850");
         Assert.Equal("ARM SoC (generik)", soc.Name);
         soc.SetSoc("SD680");

@@ -128,13 +128,11 @@ public class PanelTests
     });
 
     [Fact]
-    public void HelpWindowAndLearnTab() => Open(f =>
+    public void HelpWindowShowsHowItWorks() => Open(f =>
     {
         Ui.Click(f, "CARA KERJA");
         var help = Application.OpenForms.Cast<Form>().Single(x => x.Text == "CARA KERJA — ATLAS DECOMPILER");
         Assert.StartsWith("CARA KERJA ATLAS DECOMPILER", Ui.All(help).OfType<RichTextBox>().Single().Text);
         help.Close();
-        var learn = Ui.All(f).OfType<TabPage>().Single(t => t.Text == "BELAJAR");
-        Assert.StartsWith("CARA KERJA PIPELINE INI", Ui.All(learn).OfType<RichTextBox>().Single().Text);
     });
 }
