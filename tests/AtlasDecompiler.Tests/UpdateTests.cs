@@ -64,6 +64,7 @@ public class UpdateTests
         try
         {
             Assert.True(first.WaitForExit(90000), "the program did not exit for the update");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(record) && File.ReadAllText(record).EndsWith("\n"), 30000), "the installer did not run");
             Assert.Equal("/VERYSILENT /NORESTART /SUPPRESSMSGBOXES", File.ReadAllText(record).Trim());
             Assert.True(SpinWait.SpinUntil(() => Sh($"pgrep -f \"^mono {app}/AtlasDecompiler.exe\" || true").Trim() != "", 30000),
                 "the relaunch did not start the program again");
