@@ -6,8 +6,8 @@ using System.Windows.Forms;
 namespace AtlasDecompiler;
 
 /// <summary>
-/// Entry point for the whole tool; the order inside Main matters because the update check and the
-/// visual-style setup both run before the main window exists.
+/// Entry point for the whole tool; the order inside Main matters because the update check is hooked
+/// (it starts once the main window is idle) and the visual styles are set before the main window exists.
 /// </summary>
 internal static class Program
 {

@@ -16,7 +16,12 @@ internal static class Updater
 
 	public static void CheckAsync()
 	{
-		Task.Run(Check);
+		Application.Idle += Start;
+		static void Start(object sender, EventArgs e)
+		{
+			Application.Idle -= Start;
+			Task.Run(Check);
+		}
 	}
 
 	public static async Task<string> CekManualAsync()
