@@ -341,7 +341,7 @@ public class BootMap : Panel
         // legend, then clamped to 108..220 px.
         int h = Math.Min(220, Math.Max(108, (Height - 64 - 34) / rows - 24));
         int x = 12, y = 64;
-        var arrow = new Font("Segoe UI", 14f, FontStyle.Bold);
+        using var arrow = new Font("Segoe UI", 14f, FontStyle.Bold);
         for (int i = 0; i < n; i++)
         {
             // Wrap to a new row when the next box would pass the right margin; the 24 px row gap
@@ -357,15 +357,18 @@ public class BootMap : Panel
             using var edge = new Pen(s.Found ? FoundEdge : MissEdge, s.Found ? 2 : 1);
             g.FillRoundedRectangle(fill, r, new Size(10, 10));
             g.DrawRoundedRectangle(edge, r, new Size(10, 10));
-            var nameFont = new Font("Segoe UI", 8.2f, FontStyle.Bold);
+            using var nameFont = new Font("Segoe UI", 8.2f, FontStyle.Bold);
             g.DrawString(s.Name, nameFont, s.Found ? Brushes.White : Brushes.Gray, new RectangleF(r.X + 8, r.Y + 5, r.Width - 14, 40));
             using var detFont = new Font("Segoe UI", 7.8f);
             g.DrawString(s.Detail, detFont, s.Found ? Brushes.LightGray : Brushes.DimGray, new RectangleF(r.X + 8, r.Y + 46, r.Width - 14, r.Height - 52));
             if (i < n - 1) g.DrawString("→", arrow, Brushes.Gray, r.Right + 2, r.Y + r.Height / 2 - 14);
         }
-        g.DrawString("■ ditemukan di dump", new Font("Segoe UI", 8.5f), new SolidBrush(FoundEdge), 14, Height - 24);
-        g.DrawString("□ tidak ada/tidak terdeteksi", new Font("Segoe UI", 8.5f), new SolidBrush(MissEdge), 180, Height - 24);
-        g.DrawString("klik kotak → INFO region", new Font("Segoe UI", 8.5f), Brushes.DimGray, 390, Height - 24);
+        using var legend = new Font("Segoe UI", 8.5f);
+        using var foundB = new SolidBrush(FoundEdge);
+        using var missB = new SolidBrush(MissEdge);
+        g.DrawString("■ ditemukan di dump", legend, foundB, 14, Height - 24);
+        g.DrawString("□ tidak ada/tidak terdeteksi", legend, missB, 180, Height - 24);
+        g.DrawString("klik kotak → INFO region", legend, Brushes.DimGray, 390, Height - 24);
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public class BoxSimulator : Panel
         _cmbMedia.SelectedIndex = 0;
         // Switching media stops any running transfer and resets progress, because _scale was
         // computed from the previous medium's rate.
-        _cmbMedia.SelectedIndexChanged += (_, _) => { _media = _cmbMedia.SelectedIndex; StopAnim(); Invalidate(); };
+        _cmbMedia.SelectedIndexChanged += (_, _) => { _media = _cmbMedia.SelectedIndex; StopAnim(); ShowInfo(); Invalidate(); };
         var btnGo = new Button { Text = "DECODE → TRANSFER", Left = 700, Top = 5, Width = 170, Height = 25, BackColor = Color.FromArgb(140, 220, 255), ForeColor = Color.Black };
         btnGo.FlatStyle = FlatStyle.Flat;
         btnGo.Click += (_, _) => StartTransfer();
@@ -82,9 +82,11 @@ public class BoxSimulator : Panel
 
     private void StartTransfer()
     {
-        _bytes = System.Text.Encoding.UTF8.GetBytes(_src.Text ?? "");
-        // Empty text produces no bytes; returning here keeps Tick from dividing by a zero length.
-        if (_bytes.Length == 0) return;
+        var bytes = System.Text.Encoding.UTF8.GetBytes(_src.Text ?? "");
+        // Empty text produces no bytes; returning before _bytes is replaced leaves a running
+        // transfer as it is and keeps Tick from dividing by a zero length.
+        if (bytes.Length == 0) return;
+        _bytes = bytes;
         var s = Specs[_media];
         // emulate scale so it feels like a real burn: target ~1.5-12 s depending on size
         double desiredS = _bytes.Length / (s.MBps * 1024d * 1024d);
@@ -150,7 +152,7 @@ public class BoxSimulator : Panel
         var w2 = new Rectangle(w - 120, top + h / 2 - 46, 108, 92);
         using (var b2 = new SolidBrush(Color.FromArgb(40, 30, 20)))
         using (var p2 = new Pen(s.Wire, 2)) { g.FillRectangle(b2, w2); g.DrawRectangle(p2, w2); }
-        g.DrawString(s.Name.Split(' ')[0].ToUpper(), fnt, new SolidBrush(s.Wire), w2.X + 22, w2.Y + 34);
+        using (var b3 = new SolidBrush(s.Wire)) g.DrawString(s.Name.Split(' ')[0].ToUpper(), fnt, b3, w2.X + 22, w2.Y + 34);
 
         // Bus lines between them
         int x1 = w1.Right + 10, x2 = w2.Left - 10;
@@ -192,9 +194,10 @@ public class BoxSimulator : Panel
             // Only the first byte is shown in binary; casting it to char shows multi-byte UTF-8
             // characters as a single lead byte.
             string bin = Convert.ToString(_bytes[0], 2).PadLeft(8, '0');
+            using var mono = new Font("Consolas", 9f);
             g.DrawString(
                 $"byte: {hex} …   '{(char)_bytes[0]}' = {bin}",
-                new Font("Consolas", 9f), dim, x1 + 8, top + h - 22);
+                mono, dim, x1 + 8, top + h - 22);
         }
     }
 

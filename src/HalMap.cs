@@ -72,6 +72,7 @@ public class HalMap : Panel
         int y = 30;
         using var fnt = new Font("Segoe UI", 10.5f, FontStyle.Bold);
         using var arrow = new Font("Segoe UI", 14f, FontStyle.Bold);
+        using var centre = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         for (int i = 0; i < _layers.Count; i++)
         {
             var r = new Rectangle(x0, y, boxW, h);
@@ -81,8 +82,7 @@ public class HalMap : Panel
             using var pn = new Pen(Hex(layer.Color1), 2);
             g.FillRoundedRectangle(br, r, 10);
             g.DrawRoundedRectangle(pn, r, 10);
-            g.DrawString(layer.Name, fnt, Brushes.White, new RectangleF(r.X + 10, r.Y, r.Width - 16, r.Height),
-                new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+            g.DrawString(layer.Name, fnt, Brushes.White, new RectangleF(r.X + 10, r.Y, r.Width - 16, r.Height), centre);
             if (i < _layers.Count - 1)
             {
                 int cx = x0 + boxW / 2;
@@ -92,8 +92,8 @@ public class HalMap : Panel
             }
             y += h + 16;
         }
-        g.DrawString("permintaan turun ▼      data/kontrol naik ▲",
-            new Font("Segoe UI", 8.5f), Brushes.DimGray, 14, 8);
+        using var hint = new Font("Segoe UI", 8.5f);
+        g.DrawString("permintaan turun ▼      data/kontrol naik ▲", hint, Brushes.DimGray, 14, 8);
     }
 
     private record Layer(string Name, string Color1, string Text);

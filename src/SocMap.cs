@@ -142,15 +142,18 @@ public class SocMap : Panel
         // chip.
         _boxes.Clear();
 
-        var titleF = new Font("Segoe UI", 7f, FontStyle.Bold);
-        var smallF = new Font("Segoe UI", 5.7f);
+        using var titleF = new Font("Segoe UI", 7f, FontStyle.Bold);
+        using var smallF = new Font("Segoe UI", 5.7f);
+        using var arrowF = new Font("Segoe UI", 8f, FontStyle.Bold);
+        using var rateB = new SolidBrush(Color.FromArgb(120, 170, 255));
+        using var fbB = new SolidBrush(Color.FromArgb(255, 190, 110));
         g.DrawString($"SOC: {_soc.Name}   |   CPU {_soc.Cpu}   GPU {_soc.Gpu}   RAM {_soc.Ram}   storage {_soc.Storage}   bus {_soc.BusBits}-bit",
             smallF, Brushes.LightGray, 10, 6);
         var spec = StorageSpec();
         g.DrawString($"storage {spec.Kind} — {spec.Detail}   |   laju: min {spec.MinRate}   maks {spec.MaxRate}",
-            smallF, new SolidBrush(Color.FromArgb(120, 170, 255)), 10, 22);
+            smallF, rateB, 10, 22);
         g.DrawString($"framebuffer {_soc.Format} | kompresi {_soc.Compress} | enkripsi {_soc.Crypto}",
-            smallF, new SolidBrush(Color.FromArgb(255, 190, 110)), 10, Height - 20);
+            smallF, fbB, 10, Height - 20);
 
         var blocks = _soc.Blocks;
         int boxW = 80;
@@ -195,7 +198,7 @@ public class SocMap : Panel
             g.DrawString(blocks[i].Role, smallF, Brushes.Gray, r.X + 8, r.Y + 24);
 
             // No arrow follows the last block, so the chain ends at the final layer.
-            if (i < blocks.Length - 1) g.DrawString("→", new Font("Segoe UI", 8f, FontStyle.Bold), Brushes.Gray, r.Right + 2, r.Y + r.Height / 2 - 10);
+            if (i < blocks.Length - 1) g.DrawString("→", arrowF, Brushes.Gray, r.Right + 2, r.Y + r.Height / 2 - 10);
         }
     }
 }

@@ -95,10 +95,10 @@ public sealed class SpecSheet : Panel
         // add up to 88+6+96+6+100 plus margin.
         _key.SetBounds(0, 2, 88, 24); _zoom.SetBounds(94, 2, 96, 24); _btn.SetBounds(196, 2, 100, 24);
         btns.Controls.Add(_key); btns.Controls.Add(_zoom); btns.Controls.Add(_btn);
-        bar.Controls.Add(btns);
-        // The status label is added after the button panel so that Fill docking takes only the
-        // space the right dock leaves.
+        // The status label is added before the button panel: WinForms docks the last-added control
+        // first, so the right dock is placed first and Fill takes only the space it leaves.
         bar.Controls.Add(_src);
+        bar.Controls.Add(btns);
         _root.Controls.Add(bar, 0, 1);
 
         _scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Bg, Margin = new Padding(0) };
@@ -167,6 +167,7 @@ public sealed class SpecSheet : Panel
         try
         {
             _rowH = rowH;
+            var old = new[] { _labF, _valF, _headF, _srcF };
             _labF = new Font("Segoe UI", fs - 0.6f, FontStyle.Bold);
             _valF = new Font("Segoe UI", fs);
             _headF = new Font("Segoe UI", fs + 0.6f, FontStyle.Bold);
@@ -176,6 +177,8 @@ public sealed class SpecSheet : Panel
             foreach (Control c in _grid.Controls)
                 if (c is Label l) l.Font = _vals.ContainsValue(l) ? _valF : _labF;
             _head.Font = _headF; _src.Font = _srcF;
+            // The previous step's fonts are no longer used by any label.
+            foreach (var f in old) f.Dispose();
         }
         finally { _fitting = false; }
 

@@ -46,8 +46,9 @@ public class VisualTab : UserControl
             if (IdentifyRequested == null) return;
             idBtn.Enabled = false;
             _stat.Text = "mengidentifikasi merk/tipe/resolusi...";
-            // Handler errors are swallowed so the button is always re-enabled afterward.
-            try { await IdentifyRequested.Invoke(); } catch { }
+            // A handler error is shown in the status line, and the button is always re-enabled
+            // afterward.
+            try { await IdentifyRequested.Invoke(); } catch (Exception ex) { _stat.Text = "identifikasi gagal: " + ex.Message; }
             idBtn.Enabled = true;
         };
         var btn = new Button { Text = "▶ JALANKAN", FlatStyle = FlatStyle.Flat, ForeColor = Color.Black, BackColor = On, Width = 110, Height = 34, Font = new Font("Segoe UI", 7.3f, FontStyle.Bold) };
@@ -145,6 +146,7 @@ public class VisualTab : UserControl
         _pipe.Stor = (miniMHz, lajuShow);
         _pipe.RealBps = miniStor.StartsWith("UFS 3") ? 2900.0 * 1024 * 1024
                    : miniStor.StartsWith("UFS")   ? 1450.0 * 1024 * 1024
+                   : miniStor == "NAND"           ? 200.0 * 1024 * 1024
                    : 400.0 * 1024 * 1024;
         _fStor.Text = miniStor;
         _fLaju.Text = lajuMax;
@@ -197,19 +199,20 @@ public class VisualTab : UserControl
             {
                 int bitX = Max;
                 foreach (byte bval in row)
-                    for (int b = 7; b >= 0; b--)
+                    // Advances one cell pitch (bitW) per bit; once a row reaches Max + bitW × 13 no
+                    // later byte of it is drawn, and the next row starts again at Max.
+                    for (int b = 7; b >= 0 && bitX < Max + bitW * 13; b--)
                     {
                         // A set bit is painted in the On colour and a clear bit in dark grey, read
                         // from the most significant bit down.
                         using var br = new SolidBrush(((bval >> b) & 1) == 1 ? VisualTab.On : Color.FromArgb(45, 45, 52));
                         g.FillRectangle(br, bitX, py, 12, 12);
-                        // Advances one cell pitch (bitW) per bit; stops drawing a row once it
-                        // reaches Max + bitW × 13 and resets the position for the next row.
-                        if ((bitX += bitW) >= Max + bitW * 13) { bitX = Max; break; }
+                        bitX += bitW;
                     }
                 py += 15;
             }
-            g.DrawString("transistor — terang=ON(1) gelap=OFF(0)", new Font("Segoe UI", 5.3f), Brushes.DimGray, 10, Height - 20);
+            using var fnt = new Font("Segoe UI", 5.3f);
+            g.DrawString("transistor — terang=ON(1) gelap=OFF(0)", fnt, Brushes.DimGray, 10, Height - 20);
         }
     }
 }

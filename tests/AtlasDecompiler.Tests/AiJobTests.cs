@@ -71,6 +71,9 @@ public class AiJobTests : IClassFixture<AiServerFixture>
             Assert.Equal("Mengambil spesifikasi VIVO Y17S ...", Status(f).Text);
             Assert.True(Ui.Pump(() => Status(f).Text == "Spesifikasi VIVO Y17S: 14 item terisi"), Status(f).Text);
             Assert.Equal("14/32 item terisi — ATLAS AI SERVER :8095", SpecSource(f));
+            // The source text keeps clear of the buttons on its right.
+            var spec = Ui.Get<SpecSheet>(f, "_spec");
+            Assert.True(Ui.Get<Label>(spec, "_src").Right <= Ui.Button(spec, "AMBIL SPEK").Parent.Left);
             var vals = SpecCache.Load("vivo y17s");
             Assert.Equal("Mediatek Helio G85 (12 nm)", vals["Platform|Chipset"]);
             Assert.Equal("ATLAS AI SERVER :8095", SpecCache.SourceOf("VIVO Y17S"));

@@ -100,6 +100,14 @@ public class MainWindowTests
             Assert.True(Ui.Pump(() => offsets.Count > paused));
             Ui.Click(vis, "⏸ JEDA");
             Assert.Equal(Enumerable.Range(0, offsets.Count).Select(i => 128L * i), offsets);
+
+            // The bit grid draws a row's first bits once: the row's later bytes do not overdraw them.
+            var gate = (Control)Activator.CreateInstance(Ui.Get<Control>(vis, "_gate").GetType())!;
+            gate.Size = new Size(300, 40);
+            Ui.Call(gate, "Push", new byte[] { 0xFF, 0xFF, 0x00 }, 3);
+            using var bmp = new Bitmap(300, 40);
+            gate.DrawToBitmap(bmp, new Rectangle(0, 0, 300, 40));
+            Assert.Equal(Color.FromArgb(78, 201, 176).ToArgb(), bmp.GetPixel(15, 11).ToArgb());
         });
     }
 }

@@ -117,6 +117,9 @@ public class PanelTests
         Assert.StartsWith("public class Boot {", src.Text);
         src.Text = "Aé";
         Ui.Click(box, "DECODE → TRANSFER");
+        // Emptied text while it runs: the click leaves the running transfer alone.
+        src.Text = "";
+        Ui.Click(box, "DECODE → TRANSFER");
         Assert.Equal(new byte[] { 0x41, 0xC3, 0xA9 }, Ui.Get<byte[]>(box, "_bytes"));
         Assert.True(Ui.Pump(() => lbl.Text.EndsWith(" — SELESAI"), 5000), lbl.Text);
         Assert.Equal(100, Ui.Get<ProgressBar>(box, "_bar").Value);
@@ -125,6 +128,7 @@ public class PanelTests
         Assert.False(timer.Enabled);
         Assert.Equal(0, Ui.Get<ProgressBar>(box, "_bar").Value);
         Assert.Equal("   media berubah — DECODE → TRANSFER lagi", lbl.Text);
+        Assert.Contains("MEDIA: NAND FLASH", Ui.Get<RichTextBox>(box, "_info").Text);
     });
 
     [Fact]
