@@ -437,9 +437,10 @@ TIPS
                     if (at < 0) continue;
                     int from = at + key.Length + 1;
                     int end = blob.IndexOfAny(new[] { '\n', '\r', '\0' }, from);
-                    // With no terminator in the block the value is capped at 60 chars; Math.Min
-                    // below also keeps the Substring inside the blob when end is found far away.
-                    if (end < 0) end = from + 60;
+                    // With no terminator in the block the value is capped at 60 chars and at the
+                    // blob's end; Math.Min below also keeps the Substring inside the blob when end
+                    // is found far away.
+                    if (end < 0) end = Math.Min(from + 60, blob.Length);
                     string val = blob.Substring(from, Math.Min(60, end - from)).Trim();
                     // A value must be longer than one char and pure printable ASCII, which rejects
                     // hits that land in binary noise.
@@ -466,7 +467,8 @@ TIPS
             // An empty result is cached too, so a dump with no properties is not rescanned.
             if (_propsOf.TryGetValue(path, out var d)) return d;
             // The whole file is scanned on a cache miss, which can block the caller for a long
-            // time on large dumps while the lock is held.
+            // time on large dumps while the lock is held, so callers on the UI thread run it in
+            // Task.Run.
             d = SniffDumpProps(path, long.MaxValue);
             _propsOf[path] = d;
             return d;
@@ -549,7 +551,7 @@ TIPS
         // The hint combines the file name and its parent folder name, so a folder named after the
         // model also matches the table.
         string hint = (Path.GetFileName(path) + " " + Path.GetFileName(Path.GetDirectoryName(path) ?? "")).ToLowerInvariant();
-        var p = PropsOf(path);                      // properti nyata yang TERSAMPEL di dalam file dump
+        var p = await Task.Run(() => PropsOf(path));   // properti nyata yang TERSAMPEL di dalam file dump
         // Chip falls back from ro.soc.model to ro.board.platform to ro.product.board, and is ""
         // when none was sniffed.
         string chip = p.GetValueOrDefault("ro.soc.model", p.GetValueOrDefault("ro.board.platform", p.GetValueOrDefault("ro.product.board", "")));
@@ -568,7 +570,7 @@ TIPS
         // The raw brand count runs only when no property was sniffed, reading at most 1 GB.
         if (!p.Any())
         {
-            string brandRaw = SniffBrands(path, 1L << 30);
+            string brandRaw = await Task.Run(() => SniffBrands(path, 1L << 30));
             if (brandRaw != "") { hint += " " + brandRaw; Ins("[sniff dump] merk mentah: " + brandRaw); }
         }
 
@@ -651,13 +653,14 @@ TIPS
         // Without force, a cached entry with at least 8 items skips the network fetch entirely.
         if (!force && SpecCache.Load(dev).Count >= 8) return;
 
-        // Context is at most 6 pieces longer than 2 chars: folder and file names of each slot,
-        // then sniffed property values of the first existing file.
-        string context = string.Join(" ", _slots.Values.Select(v => Path.GetFileName(Path.GetDirectoryName(v)) + " " + Path.GetFileName(v))
-            .Concat(PropsOf(_slots.Values.FirstOrDefault(File.Exists) ?? "").Values)
-            .Where(s => s.Length > 2).Take(6));
         _spec.SetBusy("mengambil spesifikasi " + dev + " ...");
         Status("Mengambil spesifikasi " + dev + " ...");
+        // Context is at most 6 pieces longer than 2 chars: folder and file names of each slot,
+        // then sniffed property values of the first existing file.
+        string first = _slots.Values.FirstOrDefault(File.Exists) ?? "";
+        string context = string.Join(" ", _slots.Values.Select(v => Path.GetFileName(Path.GetDirectoryName(v)) + " " + Path.GetFileName(v))
+            .Concat((await Task.Run(() => PropsOf(first))).Values)
+            .Where(s => s.Length > 2).Take(6));
         var (vals, src) = await SpecFetcher.FetchAsync(dev, context);
         // With no values nothing is saved, so the previous cache for the device stays untouched.
         if (vals.Count == 0)
@@ -781,8 +784,8 @@ TIPS
     {
         try
         {
-            // One shared temp file is reused for every dump; a file left from an earlier run is
-            // read if the tool writes nothing.
+            // One shared temp file is reused for every dump; it is deleted before each run, so a
+            // dump the tool writes no report for adds no regions.
             var rj = Path.Combine(Path.GetTempPath(), "atlas-dec-analyze.json");
             var names = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
             var regs = new List<(string name, long size, string kind, string fs, string detail)>();
@@ -791,6 +794,7 @@ TIPS
             {
                 // This analyze run bypasses _proc, so STOP cannot kill it and the one-process
                 // check does not see it.
+                File.Delete(rj);
                 var r = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(FindEmmctool()) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true, ArgumentList = { "analyze", img, "--json", rj } })!;
                 // Both streams are drained at the same time so the child cannot block on a full
                 // pipe.
@@ -833,7 +837,7 @@ TIPS
                 Status("BOOT MAP terisi: " + VendorDetect.Name(guess.Vendor) + (guess.SocModel != "" ? " (" + guess.SocModel + ")" : "") + " — " + _regions.Count + " region.");
             });
         }
-        catch { }
+        catch (Exception e) { Ins("[region] gagal dibaca: " + e.Message); }
     }
 
     private void CollectRegions(string rj, string img, SortedSet<string> names, List<(string name, long size, string kind, string fs, string detail)> regs)
@@ -932,7 +936,9 @@ TIPS
         var psi = new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
         // _proc is set before reading, so STOP and the busy checks see this process while it runs.
-        _proc = Process.Start(psi);
+        // A tool that cannot be started is reported like its error output, and the run goes on.
+        try { _proc = Process.Start(psi); }
+        catch (Exception e) { var m = "[err] " + exe + ": " + e.Message; if (toInspect) Ins(m); else Log(m); return -1; }
         var stdoutBuf = new System.Text.StringBuilder();
         var read = Task.Run(async () =>
         {

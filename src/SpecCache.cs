@@ -19,8 +19,10 @@ internal static class SpecCache
         // copy.
         if (_all is not null) return _all;
         // A missing or corrupt file starts an empty cache; the bad file is replaced on the next
-        // Save.
+        // Save. A file that exists but cannot be read now is read again on the next access, so a
+        // Save does not overwrite the other devices with only its own.
         try { _all = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(Path_())) ?? new(); }
+        catch (Exception e) when (e is UnauthorizedAccessException or IOException and not FileNotFoundException and not DirectoryNotFoundException) { return new(); }
         catch { _all = new(); }
         return _all;
     }

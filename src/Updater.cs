@@ -79,7 +79,7 @@ internal static class Updater
 				Alasan = "updater.cfg tidak ada / kosong di folder aplikasi";
 				return;
 			}
-			Version cur = new Version(Application.ProductVersion.Split('-')[0]);
+			Version cur = new Version(Application.ProductVersion.Split('-', '+')[0]);
 			if (!string.IsNullOrEmpty(item) && Directory.Exists(item))
 			{
 				string path = Path.Combine(item, "version.txt");
@@ -237,9 +237,9 @@ internal static class Updater
 					TaskCompletionSource<string> taskCompletionSource = tcs;
 					taskCompletionSource.TrySetResult(await work(form, bar, lbl));
 				}
-				catch
+				catch (Exception ex)
 				{
-					tcs.TrySetResult(null);
+					tcs.TrySetException(ex);
 				}
 				form.Close();
 			};
@@ -247,8 +247,8 @@ internal static class Updater
 		});
 		w.SetApartmentState(ApartmentState.STA);
 		w.Start();
-		string s = await tcs.Task;
 		await Task.Run(w.Join);
+		string s = await tcs.Task;
 		if (s != null)
 		{
 			RunSetup(s);

@@ -314,15 +314,16 @@ namespace AtlasDecompiler
                 bool bare = blob.StartsWith("l_") || blob.StartsWith("pm_"); // modem region
 
                 // token identifier (dipisah non-alnum) agar kunci hanya cocok utuh
-                foreach (var tok in Tokens(reg.Name))
+                foreach (var tok in Tokens(reg.Name).Prepend(""))
                 {
                     foreach (var (key, w, vendor) in RegionKeys)
                     {
-                        // Keys beginning with "_", "protect", "l_" or "pm_" are matched as
-                        // substrings of name, path and hardware together; every other key must
-                        // equal a whole token of the name.
-                        bool hit = (key.StartsWith("_") || key.StartsWith("protect") || key.StartsWith("l_") || key.StartsWith("pm_"))
-                                   ? blob.Contains(key, StringComparison.Ordinal)
+                        // Keys holding "_" (tokens never do) or beginning with "protect" are
+                        // matched as substrings of name, path and hardware together, once per
+                        // region on the blank first pass; every other key must equal a whole token
+                        // of the name.
+                        bool hit = (key.Contains('_') || key.StartsWith("protect"))
+                                   ? tok == "" && blob.Contains(key, StringComparison.Ordinal)
                                    : (tok == key && !bare);
                         if (!hit) continue;
                         score[vendor] = score.GetValueOrDefault(vendor) + w;

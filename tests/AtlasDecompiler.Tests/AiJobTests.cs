@@ -52,6 +52,8 @@ public class AiJobTests : IClassFixture<AiServerFixture>
         File.WriteAllBytes(blob, new byte[4096]);
         using var f = Open(blob);
         Ui.Click(Ui.Get<VisualTab>(f, "_vis"), "🔍 IDENTIFIKASI");
+        // The dump is read off the UI thread: the click returns before the scan shows anything.
+        Assert.DoesNotContain("[sniff dump]", Ins(f));
         Assert.True(Ui.Pump(() => Status(f).Text.StartsWith("Identifikasi gagal")), Status(f).Text);
     });
 

@@ -133,6 +133,10 @@ public class DumpJobTests : IClassFixture<DumpFixture>
             Assert.StartsWith("Masih berjalan", Status(f).Text);
             Ui.Click(f, "⏹ STOP");
             Assert.True(Ui.Pump(() => Status(f).Text.StartsWith("info selesai"), 10000));
+            // A tool that cannot be started ends the run with its error in the LOG.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(slow, "none"));
+            Run(f, "① SCAN", "SCAN selesai");
+            Assert.Contains("[err] emmctool: ", Ui.Get<RichTextBox>(f, "_log").Text);
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }, analyze: false);

@@ -42,6 +42,7 @@ public class UpdateTests
     [Theory]
     [InlineData("DIR")]
     [InlineData("URL")]
+    [InlineData("URL-UNVERSIONED")]
     public void NewerVersionIsInstalledAndTheProgramStartsAgain(string source)
     {
         var root = Directory.CreateDirectory(Path.Combine(Ui.Home, "update-" + source)).FullName;
@@ -53,7 +54,7 @@ public class UpdateTests
         var record = Path.Combine(root, "installed.txt");
         File.WriteAllText(Path.Combine(root, "setup.cs"), "class Setup { static void Main(string[] a) { System.IO.File.AppendAllText(@\"" + record
             + "\", string.Join(\" \", a) + \"\\n\"); System.IO.File.Delete(@\"" + Path.Combine(app, "updater.cfg") + "\"); } }");
-        Sh($"mcs -out:\"{upd}/AtlasDecompiler-Setup-1.0.1.exe\" \"{root}/setup.cs\"");
+        Sh($"mcs -out:\"{upd}/AtlasDecompiler-Setup{(source == "URL-UNVERSIONED" ? "" : "-1.0.1")}.exe\" \"{root}/setup.cs\"");
         File.WriteAllText(Path.Combine(upd, "version.txt"), "1.0.1\n");
         using var feed = Serve(upd);
         File.WriteAllText(Path.Combine(app, "updater.cfg"), source == "DIR" ? "DIR=" + upd : "URL=" + feed.Url);
