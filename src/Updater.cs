@@ -28,7 +28,7 @@ internal static class Updater
 	{
 		Alasan = "";
 		await Check();
-		if (!(Alasan == ""))
+		if (Alasan != "")
 		{
 			return Alasan;
 		}
@@ -40,26 +40,25 @@ internal static class Updater
 		try
 		{
 			string path = Path.Combine(AppContext.BaseDirectory, "updater.cfg");
-			string item = "";
-			string item2 = "";
+			string dir = "";
+			string url = "";
 			if (!File.Exists(path))
 			{
-				return (item, item2);
+				return (dir, url);
 			}
-			string[] array = File.ReadAllLines(path);
-			foreach (string text in array)
+			foreach (string raw in File.ReadAllLines(path))
 			{
-				string text2 = text.Trim();
-				if (text2.StartsWith("DIR=", StringComparison.OrdinalIgnoreCase))
+				string line = raw.Trim();
+				if (line.StartsWith("DIR=", StringComparison.OrdinalIgnoreCase))
 				{
-					item = text2.Substring(4).Trim();
+					dir = line.Substring(4).Trim();
 				}
-				if (text2.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))
+				if (line.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))
 				{
-					item2 = text2.Substring(4).Trim();
+					url = line.Substring(4).Trim();
 				}
 			}
-			return (item, item2);
+			return (dir, url);
 		}
 		catch
 		{
@@ -71,32 +70,30 @@ internal static class Updater
 	{
 		try
 		{
-			(string, string) tuple = BacaCfg();
-			string item = tuple.Item1;
-			string item2 = tuple.Item2;
-			if (item == "" && item2 == "")
+			var (dir, url) = BacaCfg();
+			if (dir == "" && url == "")
 			{
 				Alasan = "updater.cfg tidak ada / kosong di folder aplikasi";
 				return;
 			}
 			Version cur = new Version(Application.ProductVersion.Split('-', '+')[0]);
-			if (!string.IsNullOrEmpty(item) && Directory.Exists(item))
+			if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
 			{
-				string path = Path.Combine(item, "version.txt");
+				string path = Path.Combine(dir, "version.txt");
 				if (File.Exists(path) && Version.TryParse(File.ReadAllText(path).Trim(), out var nv) && nv > cur)
 				{
-					string setup = Path.Combine(item, ProcName + "-Setup-" + nv!.ToString() + ".exe");
+					string setup = Path.Combine(dir, ProcName + "-Setup-" + nv.ToString() + ".exe");
 					if (!File.Exists(setup))
 					{
-						setup = Path.Combine(item, ProcName + "-Setup.exe");
+						setup = Path.Combine(dir, ProcName + "-Setup.exe");
 					}
 					if (File.Exists(setup))
 					{
-						Alasan = "memasang v" + nv!.ToString() + " dari folder lokal";
+						Alasan = "memasang v" + nv.ToString() + " dari folder lokal";
 						await WithProgressAsync(nv, async delegate(Form form, ProgressBar bar, Label lbl)
 						{
-							string dst = Path.Combine(Path.GetTempPath(), ProcName + "-Setup-" + nv!.ToString() + ".exe");
-							SetLbl(lbl, "Menyalin installer v" + nv!.ToString() + " ...");
+							string dst = Path.Combine(Path.GetTempPath(), ProcName + "-Setup-" + nv.ToString() + ".exe");
+							SetLbl(lbl, "Menyalin installer v" + nv.ToString() + " ...");
 							await CopyWithProgress(setup, dst, delegate(int p)
 							{
 								SetBar(form, bar, p);
@@ -105,7 +102,7 @@ internal static class Updater
 						});
 						return;
 					}
-					Alasan = "version.txt lokal menyebut v" + nv!.ToString() + " tapi installer-nya belum ada di folder";
+					Alasan = "version.txt lokal menyebut v" + nv.ToString() + " tapi installer-nya belum ada di folder";
 					return;
 				}
 				else
@@ -113,7 +110,7 @@ internal static class Updater
 					Alasan = "folder lokal belum lebih baru dari v" + cur;
 				}
 			}
-			if (string.IsNullOrEmpty(item2))
+			if (string.IsNullOrEmpty(url))
 			{
 				return;
 			}
@@ -121,32 +118,27 @@ internal static class Updater
 			{
 				Timeout = TimeSpan.FromMinutes(15.0)
 			};
-			if (!Version.TryParse((await http.GetStringAsync(item2.TrimEnd('/') + "/version.txt")).Trim(), out var nv2))
+			if (!Version.TryParse((await http.GetStringAsync(url.TrimEnd('/') + "/version.txt")).Trim(), out var nvFeed))
 			{
 				Alasan = "version.txt feed tidak bisa dibaca";
 				return;
 			}
-			if (nv2 <= cur)
+			if (nvFeed <= cur)
 			{
-				Alasan = "sudah versi terbaru (" + cur!.ToString() + ")";
+				Alasan = "sudah versi terbaru (" + cur.ToString() + ")";
 				return;
 			}
-			Alasan = "memasang v" + nv2!.ToString() + " dari server";
-			string base_ = item2.TrimEnd('/') + "/";
-			string[] array = new string[2]
-			{
-				ProcName + "-Setup-" + nv2!.ToString() + ".exe",
-				ProcName + "-Setup.exe"
-			};
-			foreach (string name in array)
+			Alasan = "memasang v" + nvFeed.ToString() + " dari server";
+			string baseUrl = url.TrimEnd('/') + "/";
+			foreach (string name in new[] { ProcName + "-Setup-" + nvFeed.ToString() + ".exe", ProcName + "-Setup.exe" })
 			{
 				try
 				{
-					await WithProgressAsync(nv2, async delegate(Form form, ProgressBar bar, Label lbl)
+					await WithProgressAsync(nvFeed, async delegate(Form form, ProgressBar bar, Label lbl)
 					{
-						string tmp = Path.Combine(Path.GetTempPath(), ProcName + "-Setup-" + nv2!.ToString() + ".exe");
-						SetLbl(lbl, "Mengunduh update v" + nv2!.ToString() + " ...");
-						using HttpResponseMessage resp = await http.GetAsync(base_ + name, HttpCompletionOption.ResponseHeadersRead);
+						string tmp = Path.Combine(Path.GetTempPath(), ProcName + "-Setup-" + nvFeed.ToString() + ".exe");
+						SetLbl(lbl, "Mengunduh update v" + nvFeed.ToString() + " ...");
+						using HttpResponseMessage resp = await http.GetAsync(baseUrl + name, HttpCompletionOption.ResponseHeadersRead);
 						resp.EnsureSuccessStatusCode();
 						long total = resp.Content.Headers.ContentLength ?? (-1);
 						using Stream src = await resp.Content.ReadAsStreamAsync();
@@ -162,15 +154,15 @@ internal static class Updater
 							{
 								SetBar(form, bar, (int)(got * 100 / total));
 							}
-							SetLbl(lbl, "Mengunduh update v" + nv2!.ToString() + " ... " + ((total <= 0) ? ((got / 1048576).ToString() + " MB") : ((int)(got * 100 / total)) + "%"));
+							SetLbl(lbl, "Mengunduh update v" + nvFeed.ToString() + " ... " + ((total <= 0) ? ((got / 1048576).ToString() + " MB") : ((int)(got * 100 / total)) + "%"));
 						}
 						return tmp;
 					});
 					return;
 				}
-				catch (Exception ex2)
+				catch (Exception ex)
 				{
-					Alasan = "unduhan gagal: " + Trunc(ex2.Message, 120);
+					Alasan = "unduhan gagal: " + Trunc(ex.Message, 120);
 				}
 			}
 		}
@@ -211,7 +203,7 @@ internal static class Updater
 				Height = 40,
 				TextAlign = ContentAlignment.MiddleCenter,
 				Font = new Font("Segoe UI", 10f, FontStyle.Bold),
-				Text = "Update v" + nv!.ToString() + " ditemukan..."
+				Text = "Update v" + nv.ToString() + " ditemukan..."
 			};
 			ProgressBar bar = new ProgressBar
 			{
@@ -234,8 +226,7 @@ internal static class Updater
 			{
 				try
 				{
-					TaskCompletionSource<string> taskCompletionSource = tcs;
-					taskCompletionSource.TrySetResult(await work(form, bar, lbl));
+					tcs.TrySetResult(await work(form, bar, lbl));
 				}
 				catch (Exception ex)
 				{
@@ -303,14 +294,14 @@ internal static class Updater
 	{
 		try
 		{
-			string text = Path.Combine(AppContext.BaseDirectory, Process.GetCurrentProcess().ProcessName + ".exe");
+			string exe = Path.Combine(AppContext.BaseDirectory, Process.GetCurrentProcess().ProcessName + ".exe");
 			Process process = Process.Start(new ProcessStartInfo(path, "/VERYSILENT /NORESTART /SUPPRESSMSGBOXES")
 			{
 				UseShellExecute = true
 			});
 			if (process != null)
 			{
-				ScheduleRelaunch(process.Id, text);
+				ScheduleRelaunch(process.Id, exe);
 			}
 		}
 		catch (Exception ex)
@@ -322,7 +313,7 @@ internal static class Updater
 		Form form = null;
 		foreach (Form openForm in Application.OpenForms)
 		{
-			if (((Control)openForm).IsHandleCreated)
+			if (openForm.IsHandleCreated)
 			{
 				form = openForm;
 				break;
@@ -342,7 +333,7 @@ internal static class Updater
 		{
 			try
 			{
-				((Control)form).BeginInvoke((Action)exitNow);
+				form.BeginInvoke((Action)exitNow);
 			}
 			catch
 			{
@@ -357,18 +348,18 @@ internal static class Updater
 
 	public static string RelaunchScript(int setupPid, string exe)
 	{
-		string text = exe.Replace("'", "''");
-		string text2 = Path.GetFileNameWithoutExtension(exe).Replace("'", "''");
-		return "while (Get-Process -Id " + setupPid + " -ErrorAction SilentlyContinue) { Start-Sleep -Milliseconds 500 }\n$ok = $false\nfor ($i = 0; $i -lt 40; $i++) { try { $f = [IO.File]::Open('" + text + "', 'Open', 'Read', 'None'); $f.Close(); $ok = $true; break } catch { Start-Sleep -Milliseconds 500 } }\nif ($ok -and -not (Get-Process -Name '" + text2 + "' -ErrorAction SilentlyContinue)) { Start-Process -FilePath '" + text + "' }\nRemove-Item -Path $PSCommandPath -ErrorAction SilentlyContinue";
+		string path = exe.Replace("'", "''");
+		string name = Path.GetFileNameWithoutExtension(exe).Replace("'", "''");
+		return "while (Get-Process -Id " + setupPid + " -ErrorAction SilentlyContinue) { Start-Sleep -Milliseconds 500 }\n$ok = $false\nfor ($i = 0; $i -lt 40; $i++) { try { $f = [IO.File]::Open('" + path + "', 'Open', 'Read', 'None'); $f.Close(); $ok = $true; break } catch { Start-Sleep -Milliseconds 500 } }\nif ($ok -and -not (Get-Process -Name '" + name + "' -ErrorAction SilentlyContinue)) { Start-Process -FilePath '" + path + "' }\nRemove-Item -Path $PSCommandPath -ErrorAction SilentlyContinue";
 	}
 
 	private static void ScheduleRelaunch(int setupPid, string exe)
 	{
 		try
 		{
-			string text = Path.Combine(Path.GetTempPath(), "atlas-dec-relaunch.ps1");
-			File.WriteAllText(text, RelaunchScript(setupPid, exe));
-			Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + text + "\"")
+			string script = Path.Combine(Path.GetTempPath(), "atlas-dec-relaunch.ps1");
+			File.WriteAllText(script, RelaunchScript(setupPid, exe));
+			Process.Start(new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"" + script + "\"")
 			{
 				UseShellExecute = true
 			});
