@@ -81,7 +81,7 @@ public class BootMap : Panel
     }
 
     /// Isi dari dump nyata; otomatis memilih SoC/media sesuai peta ANALYZE.
-    public void SetRegions(List<(string Name, long Size, string Role, string Sha, string Sample)> regions, VendorDetect.Result? guess = null)
+    public void SetRegions(List<(string Name, long Size, string Kind, string Fs, string Detail)> regions, VendorDetect.Result? guess = null)
     {
         _regions = regions;
         _guess = guess;
@@ -141,7 +141,7 @@ public class BootMap : Panel
         else LoadReference();
     }
 
-    private List<(string Name, long Size, string Role, string Sha, string Sample)> _regions = new();
+    private List<(string Name, long Size, string Kind, string Fs, string Detail)> _regions = new();
     private VendorDetect.Result? _guess;
 
     /// Urutan boot per vendor + media.
@@ -268,19 +268,19 @@ public class BootMap : Panel
             if (r.Name != null)
             {
                 used.Add(r.Name);
-                // Size takes precedence; the hash and role are only shown for regions with no
-                // positive size. A hash of "-" is treated as absent.
-                string det = r.Size > 0 ? Human(r.Size) : "region ada" + (r.Sha != "" && r.Sha != "-" ? "  " + r.Sha : "") + (r.Role != "" ? "  [" + r.Role + "]" : "");
-                // A sample line is appended only while the detail is still short, so the box text
+                // Size takes precedence; the filesystem and kind are only shown for regions with no
+                // positive size. A filesystem of "-" is treated as absent.
+                string det = r.Size > 0 ? Human(r.Size) : "region ada" + (r.Fs != "" && r.Fs != "-" ? "  " + r.Fs : "") + (r.Kind != "" ? "  [" + r.Kind + "]" : "");
+                // A detail line is appended only while the detail is still short, so the box text
                 // stays within its area.
-                if (r.Sample != "" && det.Length < 46) det += "\n" + Shorten(r.Sample);
+                if (r.Detail != "" && det.Length < 46) det += "\n" + Shorten(r.Detail);
                 _stages.Add(new($"{s.Label}\n↳ {r.Name}", det, true, r.Name));
             }
             else _stages.Add(new(s.Label, s.Detail + "\n— tidak ada di dump —", false, ""));
         }
         // region ekstra yang tidak cocok peta (max 6) dicantumkan apa adanya
-        foreach (var r in _regions.Where(x => !used.Contains(x.Name) && x.Role != "embedded").Take(6))
-            _stages.Add(new($"REGION LAIN\n↳ {r.Name}", (r.Size > 0 ? Human(r.Size) : "") + (r.Sha != "" && r.Sha != "-" ? "  " + r.Sha : ""), true, r.Name));
+        foreach (var r in _regions.Where(x => !used.Contains(x.Name) && x.Kind != "embedded").Take(6))
+            _stages.Add(new($"REGION LAIN\n↳ {r.Name}", (r.Size > 0 ? Human(r.Size) : "") + (r.Fs != "" && r.Fs != "-" ? "  " + r.Fs : ""), true, r.Name));
         var g = _guess;
         bool hasV = g != null && g.Vendor >= 0;
         // Highlight colour shows only for an automatically applied detection; a manual combo
@@ -295,7 +295,7 @@ public class BootMap : Panel
     private static string Shorten(string s)
     {
         s = s.Replace('\r', ' ').Replace('\n', ' ').Trim();
-        // Samples are flattened to one line and cut at 60 characters plus an ellipsis.
+        // Details are flattened to one line and cut at 60 characters plus an ellipsis.
         return s.Length > 60 ? s[..60] + "…" : s;
     }
 

@@ -303,12 +303,12 @@ namespace AtlasDecompiler
             }
         }
 
-        public static void AddRegions(Result r, Dictionary<int, int> score, IEnumerable<(string Name, long Offset, string ImgPath, string Desc, string Hw)> regions)
+        public static void AddRegions(Result r, Dictionary<int, int> score, IEnumerable<(string Name, long Size, string Kind, string Fs, string Detail)> regions)
         {
             var addr = new Dictionary<int, List<string>>();
             foreach (var reg in regions)
             {
-                string blob = (reg.Name + " " + reg.ImgPath + " " + reg.Hw).ToLowerInvariant();
+                string blob = (reg.Name + " " + reg.Kind + " " + reg.Detail).ToLowerInvariant();
                 // Names beginning with l_ or pm_ are modem regions; exact-token keys are skipped
                 // for them so their parts such as "modem" do not score Qualcomm.
                 bool bare = blob.StartsWith("l_") || blob.StartsWith("pm_"); // modem region
@@ -319,7 +319,7 @@ namespace AtlasDecompiler
                     foreach (var (key, w, vendor) in RegionKeys)
                     {
                         // Keys holding "_" (tokens never do) or beginning with "protect" are
-                        // matched as substrings of name, path and hardware together, once per
+                        // matched as substrings of name, kind and detail together, once per
                         // region on the blank first pass; every other key must equal a whole token
                         // of the name.
                         bool hit = (key.Contains('_') || key.StartsWith("protect"))
@@ -328,7 +328,7 @@ namespace AtlasDecompiler
                         if (!hit) continue;
                         score[vendor] = score.GetValueOrDefault(vendor) + w;
                         var list = addr.TryGetValue(vendor, out var l) ? l : (addr[vendor] = new List<string>());
-                        string v = reg.Name + (reg.ImgPath != "" ? $"[{reg.ImgPath}]" : "");
+                        string v = reg.Name + (reg.Kind != "" ? $"[{reg.Kind}]" : "");
                         // At most six distinct region labels per vendor are listed in the
                         // evidence; scoring is not limited by this.
                         if (list.Count < 6 && !list.Contains(v)) list.Add(v);
@@ -449,7 +449,7 @@ namespace AtlasDecompiler
 
         /// <summary>Keputusan gabungan dari sumber-sumber yang dikumpulkan.</summary>
         public static Result Detect(
-            IEnumerable<(string Name, long Offset, string ImgPath, string Desc, string Hw)> regions,
+            IEnumerable<(string Name, long Size, string Kind, string Fs, string Detail)> regions,
             Dictionary<string, string> props,
             Dictionary<int, int> byteScores,
             string socHint = "",

@@ -1,6 +1,6 @@
 namespace AtlasDecompiler.Tests;
 
-using Region = (string Name, long Offset, string ImgPath, string Desc, string Hw);
+using Region = (string Name, long Size, string Kind, string Fs, string Detail);
 
 public class DumpRuleTests
 {
