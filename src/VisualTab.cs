@@ -18,10 +18,7 @@ public class VisualTab : UserControl
     private readonly NumericUpDown _step = new() { Minimum = 64, Maximum = 4096, Increment = 64, Value = 512, Width = 90 };
     private readonly Label _stat = new() { Dock = DockStyle.Bottom, Height = 26, ForeColor = Color.Silver, Padding = new Padding(10, 4, 0, 0) };
     private readonly Label _spd = new() { AutoSize = true, ForeColor = Color.Silver, Width = 100 };
-    private readonly Button _btnRun;
     private readonly ComboBox _mode = new() { Width = 230, DropDownStyle = ComboBoxStyle.DropDownList };
-    private int _resW, _resH;
-    private string _devName = "";
 
     // FIELD IDENTIFIKASI (kosong sampai tombol IDENTIFIKASI dipencet)
     private readonly TextBox _fMerk = new() { ReadOnly = true, Width = 130, Text = "—", BackColor = Color.FromArgb(30, 30, 36), ForeColor = On, BorderStyle = BorderStyle.FixedSingle };
@@ -52,7 +49,6 @@ public class VisualTab : UserControl
             idBtn.Enabled = true;
         };
         var btn = new Button { Text = "▶ JALANKAN", FlatStyle = FlatStyle.Flat, ForeColor = Color.Black, BackColor = On, Width = 110, Height = 34, Font = new Font("Segoe UI", 7.3f, FontStyle.Bold) };
-        _btnRun = btn;
         btn.Click += (_, _) =>
         {
             if (_pipe.Running) { _pipe.Stop(); btn.Text = "▶ JALANKAN"; _stat.Text = "jeda."; }
@@ -121,8 +117,8 @@ public class VisualTab : UserControl
     public void SetStorageHint(string kind)
     {
         _soc.StorageOverride = kind;
-        var (label, mhz, lajuMin, lajuMax, lajuShow) = _soc.StorageSpec();
-        _pipe.Stor = (mhz, lajuShow);
+        var (label, bits, lajuMin, lajuMax, detail) = _soc.StorageSpec();
+        _pipe.Stor = (bits, detail);
         // The "UFS 3" test must precede the plain "UFS" prefix test, or UFS 3 parts would get the
         // lower rate. For example, 2900 × 1024 × 1024 = 3,040,870,400 bytes per second.
         _pipe.RealBps = label.StartsWith("UFS 3") ? 2900.0 * 1024 * 1024
@@ -136,19 +132,18 @@ public class VisualTab : UserControl
 
     public void SetDevice(string name, int w, int h, string soc = "")
     {
-        _devName = name; _resW = w; _resH = h;
         // The chip map is updated only when a real width is known. An empty soc falls back to the
         // device name.
         if (w > 0) _soc.SetSoc(soc != "" ? soc : name);
         // SINKRONKAN bus DDR/eMMC dan laju file ke chip AKTUAL
         _pipe.BusBits = _soc.BusBits;
-        var (miniStor, miniMHz, lajuMin, lajuMax, lajuShow) = _soc.StorageSpec();
-        _pipe.Stor = (miniMHz, lajuShow);
-        _pipe.RealBps = miniStor.StartsWith("UFS 3") ? 2900.0 * 1024 * 1024
-                   : miniStor.StartsWith("UFS")   ? 1450.0 * 1024 * 1024
-                   : miniStor == "NAND"           ? 200.0 * 1024 * 1024
+        var (label, bits, lajuMin, lajuMax, detail) = _soc.StorageSpec();
+        _pipe.Stor = (bits, detail);
+        _pipe.RealBps = label.StartsWith("UFS 3") ? 2900.0 * 1024 * 1024
+                   : label.StartsWith("UFS")   ? 1450.0 * 1024 * 1024
+                   : label == "NAND"           ? 200.0 * 1024 * 1024
                    : 400.0 * 1024 * 1024;
-        _fStor.Text = miniStor;
+        _fStor.Text = label;
         _fLaju.Text = lajuMax;
         _capLaju.Text = "min: " + lajuMin + "  |  maks: " + lajuMax;
         // Splits at the first space only: "Brand Model Pro" gives MERK "Brand" and TIPE "Model
