@@ -154,7 +154,7 @@ public class BootMap : Panel
         var L = new List<Step>();
         switch (vendor)
         {
-            case 0: // MediaTek
+            case VendorDetect.MediaTek:
                 L.Add(new("POWER ON", "PMIC memberi daya\nSoC + storage", "", true));
                 L.Add(new("BOOTROM", "mask ROM MTK di dalam SoC\n(brom / dl_mode) — tidak ikut terdump", "", true));
                 L.Add(new(mbr + " → PRELOADER", "pl.bin dieksekusi SRAM,\ninit DRAM lalu pindah ke LK", "preloader," + all + ",dbf", false));
@@ -167,7 +167,7 @@ public class BootMap : Panel
                 L.Add(new("USERDATA", "data pengguna\nf2fs/ext4 terenkripsi", "userdata,user_area,user_part", false));
                 L.Add(new("UI ANDROID", "bionic libc → init\n→ zygote → launcher", "", true));
                 break;
-            case 1: // Qualcomm
+            case VendorDetect.Qualcomm:
                 L.Add(new("POWER ON", "PMIC + RPM\nsupply rail", "", true));
                 L.Add(new("PBL (BOOTROM)", "primary bootloader di SoC\nEDL 9008 bila gagal", "", true));
                 L.Add(new(mbr + " → XBL/SBL", "extented boot loader,\ninit DDR + TrustZone", "xbl,sbl1," + all + ",xbl_config,bl2", false));
@@ -179,7 +179,7 @@ public class BootMap : Panel
                 L.Add(new("USERDATA", "f2fs + FBE/ICE\nkeymaster lock", "userdata,user_area,user_part", false));
                 L.Add(new("UI ANDROID", "init.rc → zygote\n→ systemui", "", true));
                 break;
-            case 2: // Spreadtrum/Unisoc
+            case VendorDetect.Unisoc: // Spreadtrum/Unisoc
                 L.Add(new("POWER ON", "SC27xx PMIC\nrail naik", "", true));
                 L.Add(new("BOOTROM", "BROM Spreadtrum/Unisoc\n(sprd_diag / loader) — di SoC", "", true));
                 L.Add(new(mbr + " → SPL/srecord", "secondary program loader,\ninit DDR", "splloader,spl,srecord," + all, false));
@@ -192,7 +192,7 @@ public class BootMap : Panel
                 L.Add(new("USERDATA", "data pengguna\n+ partisi log vendor", "userdata,user_area,user_part", false));
                 L.Add(new("UI ANDROID", "go-edition umum\ninit → launcher", "", true));
                 break;
-            case 3: // Bionic/Apple
+            case VendorDetect.Apple: // Bionic/Apple
                 L.Add(new("POWER ON", "PMU Apple\nrail + SEP siaga", "", true));
                 L.Add(new("SECUREROM", "BootROM Apple (S5L/series)\ndfu/recovery mode", "", true));
                 L.Add(new("NAND → LLB/IBSS", "low level bootloader\nim4p di NAND/NVMe", "llb,ibss,ibot", false));
@@ -252,7 +252,7 @@ public class BootMap : Panel
     {
         var stor = _cmbStor.SelectedItem?.ToString() ?? "eMMC";
         // Any index outside 0..3, including -1 when nothing is selected, gives the generic chain.
-        int vendor = _cmbSoc.SelectedIndex switch { 0 => 0, 1 => 1, 2 => 2, 3 => 3, _ => -1 };
+        int vendor = _cmbSoc.SelectedIndex switch { 0 => 0, 1 => 1, 2 => 2, 3 => 3, _ => VendorDetect.Unknown };
         var chain = Chain(vendor, stor);
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         _stages.Clear();
@@ -305,7 +305,7 @@ public class BootMap : Panel
         // supplies new data.
         _regions = new();
         var stor = _cmbStor.SelectedItem?.ToString() ?? "eMMC";
-        int vendor = _cmbSoc.SelectedIndex switch { 0 => 0, 1 => 1, 2 => 2, 3 => 3, _ => -1 };
+        int vendor = _cmbSoc.SelectedIndex switch { 0 => 0, 1 => 1, 2 => 2, 3 => 3, _ => VendorDetect.Unknown };
         _stages.Clear();
         foreach (var s in Chain(vendor, stor))
             _stages.Add(new(s.Label, s.Detail, s.Virtual, ""));

@@ -166,7 +166,7 @@ public class BoxSimulator : Panel
             // With one line there is no spacing to divide by (lines - 1), so it is centred
             // instead; otherwise lines spread evenly from the top to the bottom of the area.
             int y = top + 40 + (lines == 1 ? area / 2 : i * area / (lines - 1));
-            if (_media == 1) { // UFS serial pair (differential)
+            if (_media == (int)Media.Ufs) { // UFS serial pair (differential)
                 g.DrawLine(ln, x1, y - 3, x2, y - 3);
                 g.DrawLine(ln, x1, y + 3, x2, y + 3);
             } else g.DrawLine(ln, x1, y, x2, y);
@@ -178,13 +178,13 @@ public class BoxSimulator : Panel
                 // spread out and the lines do not move in lockstep; % 1 wraps back to the start.
                 float prog = ((_phase + p / (float)packets + i * 0.11f) % 1f);
                 int px = x1 + (int)(prog * (x2 - x1));
-                if (_media == 2) g.FillRectangle(brush, px - 2, y - 2, 5, 5);          // NAND blips
-                else if (_media == 1) g.FillRectangle(brush, px - 8, y - 4, 16, 8);    // UFS packet box
+                if (_media == (int)Media.Nand) g.FillRectangle(brush, px - 2, y - 2, 5, 5);          // NAND blips
+                else if (_media == (int)Media.Ufs) g.FillRectangle(brush, px - 8, y - 4, 16, 8);    // UFS packet box
                 else g.FillRectangle(brush, px - 2, y - 3, 5, 6);                        // eMMC byte tick
             }
         }
 
-        string mode = s.Lines >= 8 ? "8 bit per clock" : _media == 1 ? "paket serial per lane" : "1 bit per clock";
+        string mode = s.Lines >= 8 ? "8 bit per clock" : _media == (int)Media.Ufs ? "paket serial per lane" : "1 bit per clock";
         g.DrawString(mode, fnt, dim, x1 + 8, top + 8);
 
         // Live decode of current bytes
