@@ -114,23 +114,23 @@ public class MainForm : Form
         ]);
 
         _targets.Columns.Add("FILE", 260); _targets.Columns.Add("ARCH", 80); _targets.Columns.Add("SIZE", 90); _targets.Columns.Add("BASE", 100); _targets.Columns.Add("KIND", 70);
-        var splitTop = new GroupBox { Text = "TARGET TERDEKOMPILASI", Dock = DockStyle.Fill, ForeColor = Acc, Padding = new Padding(6) };
-        splitTop.Controls.Add(_targets);
+        var targetsBox = new GroupBox { Text = "TARGET TERDEKOMPILASI", Dock = DockStyle.Fill, ForeColor = Acc, Padding = new Padding(6) };
+        targetsBox.Controls.Add(_targets);
 
         var tabs = new TabControl { Dock = DockStyle.Fill };
-        var tab1 = new TabPage("C SOURCE");
+        var srcTab = new TabPage("C SOURCE");
         var split = new SplitContainer { Dock = DockStyle.Fill, Panel1MinSize = 160 };
         _files.AfterSelect += (_, e) => { if (e.Node?.Tag is string p && File.Exists(p)) { try { _src.Text = File.ReadAllText(p); } catch { } } };
         split.Panel1.Controls.Add(_files);
         split.Panel2.Controls.Add(_src);
         split.SplitterDistance = 230;
-        tab1.Controls.Add(split); tabs.TabPages.Add(tab1);
-        var tab2 = new TabPage("LOG"); tab2.Controls.Add(_log); tabs.TabPages.Add(tab2);
-        var tab2b = new TabPage("BELAJAR");
-        tab2b.Controls.Add(new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BackColor = Bg, ForeColor = Txt, BorderStyle = BorderStyle.None, Font = new System.Drawing.Font("Segoe UI", 10.5f), Text = LearnText });
-        tabs.TabPages.Add(tab2b);
-        var tab3 = new TabPage("INSPECT"); tab3.Controls.Add(_ins); tabs.TabPages.Add(tab3);
-        var tab4 = new TabPage("BOOT MAP");
+        srcTab.Controls.Add(split); tabs.TabPages.Add(srcTab);
+        var logTab = new TabPage("LOG"); logTab.Controls.Add(_log); tabs.TabPages.Add(logTab);
+        var learnTab = new TabPage("BELAJAR");
+        learnTab.Controls.Add(new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true, BackColor = Bg, ForeColor = Txt, BorderStyle = BorderStyle.None, Font = new System.Drawing.Font("Segoe UI", 10.5f), Text = LearnText });
+        tabs.TabPages.Add(learnTab);
+        var insTab = new TabPage("INSPECT"); insTab.Controls.Add(_ins); tabs.TabPages.Add(insTab);
+        var bootTab = new TabPage("BOOT MAP");
         var bootSplit = new SplitContainer
         {
             Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, BackColor = Bg,
@@ -138,25 +138,25 @@ public class MainForm : Form
         };
         bootSplit.Panel1.Controls.Add(_boot);        // diagram
         bootSplit.Panel2.Controls.Add(_spec);        // spesifikasi teknis ponsel
-        tab4.Controls.Add(bootSplit);
-        tabs.TabPages.Add(tab4);
+        bootTab.Controls.Add(bootSplit);
+        tabs.TabPages.Add(bootTab);
         // bagi 60% diagram / 40% spesifikasi saat jendela dibuka & diubah ukurannya
         bootSplit.SizeChanged += (_, _) =>
         {
             try { bootSplit.SplitterDistance = (int)(bootSplit.Height * 0.6); } catch { }
         };
-        var tab5 = new TabPage("HAL");
-        tab5.Controls.Add(_hal);
-        tabs.TabPages.Add(tab5);
-        var tab6 = new TabPage("BOX SIMULATOR");
-        tab6.Controls.Add(_box);
-        tabs.TabPages.Add(tab6);
-        var tab7 = new TabPage("VISUALISASI");
-        tab7.Controls.Add(_vis);
-        tabs.TabPages.Add(tab7);
-        var tab8 = new TabPage("PENGATURAN");
-        tab8.Controls.Add(_set);
-        tabs.TabPages.Add(tab8);
+        var halTab = new TabPage("HAL");
+        halTab.Controls.Add(_hal);
+        tabs.TabPages.Add(halTab);
+        var boxTab = new TabPage("BOX SIMULATOR");
+        boxTab.Controls.Add(_box);
+        tabs.TabPages.Add(boxTab);
+        var visTab = new TabPage("VISUALISASI");
+        visTab.Controls.Add(_vis);
+        tabs.TabPages.Add(visTab);
+        var setTab = new TabPage("PENGATURAN");
+        setTab.Controls.Add(_set);
+        tabs.TabPages.Add(setTab);
         _set.KeyChanged += () => FillSpecAsync(force: true);
         _vis.IdentifyRequested += async () =>
         {
@@ -168,7 +168,7 @@ public class MainForm : Form
         _spec.FetchRequested += () => FillSpecAsync(force: true);
         _spec.KeyRequested += () => { if (AiKeyForm.Show(this)) FillSpecAsync(force: true); };
         var mainSplit = new SplitContainer { Dock = DockStyle.Fill, BackColor = Bg, BorderStyle = BorderStyle.FixedSingle };
-        mainSplit.Panel1.Controls.Add(splitTop); mainSplit.Panel2.Controls.Add(tabs);
+        mainSplit.Panel1.Controls.Add(targetsBox); mainSplit.Panel2.Controls.Add(tabs);
         Controls.Add(mainSplit);
         mainSplit.SplitterDistance = 560;
         mainSplit.Panel1MinSize = 220; mainSplit.Panel2MinSize = 320;
@@ -546,7 +546,7 @@ TIPS
     /// Identifikasi perangkat dari dump: properti build.prop yang tersampel, tabel
     /// hardcode, lalu satu pertanyaan ke AI (merk + tipe + resolusi layar).
     /// </summary>
-    private async System.Threading.Tasks.Task DetectDeviceAsync(string path)
+    private async Task DetectDeviceAsync(string path)
     {
         // The hint combines the file name and its parent folder name, so a folder named after the
         // model also matches the table.
@@ -646,7 +646,7 @@ TIPS
     /// Ambil spesifikasi teknis perangkat lewat SpecFetcher → tabel spesifikasi di BOOT MAP.
     /// Hasil disimpan di SpecCache; tanpa force, cache dengan minimal 8 item dipakai apa adanya.
     /// </summary>
-    private async System.Threading.Tasks.Task FillSpecAsync(bool force)
+    private async Task FillSpecAsync(bool force)
     {
         string dev = _spec.Device;
         if (dev == "") { Status("Belum ada perangkat teridentifikasi — jalankan ANALYZE."); return; }
@@ -752,8 +752,8 @@ TIPS
         // file dump, gambar DIAGRAM BOOT, lalu identifikasi perangkat.
         if (cmd == "analyze") { _ = FillRegionsAsync(files); var first = files.FirstOrDefault(f => f.slot == "USER_AREA").path ?? files[0].path; _ = DetectDeviceAsync(first); }
         // buka tab INSPECT supaya hasil terlihat
-        foreach (var t in ((TabControl)((SplitContainer)Controls[0]).Panel2.Controls[0]).TabPages)
-            if (((TabPage)t).Text == "INSPECT") { ((TabControl)((SplitContainer)Controls[0]).Panel2.Controls[0]).SelectedTab = (TabPage)t; break; }
+        foreach (TabPage t in ((TabControl)((SplitContainer)Controls[0]).Panel2.Controls[0]).TabPages)
+            if (t.Text == "INSPECT") { ((TabControl)((SplitContainer)Controls[0]).Panel2.Controls[0]).SelectedTab = t; break; }
 
         Task<int> ExecInspectAsync(string slot, string img)
         {
@@ -970,8 +970,8 @@ TIPS
         {
             // Text before the first "{" (log lines) is skipped; trailing text after the JSON makes
             // Parse throw, which is ignored.
-            int buf = stdout.IndexOf('{'); if (buf < 0) return;
-            if (!JsonDocument.Parse(stdout[buf..]).RootElement.TryGetProperty("targets", out var arr)) return;
+            int start = stdout.IndexOf('{'); if (start < 0) return;
+            if (!JsonDocument.Parse(stdout[start..]).RootElement.TryGetProperty("targets", out var arr)) return;
             foreach (var t in arr.EnumerateArray())
             {
                 string path = t.TryGetProperty("path", out var pv) ? pv.GetString() ?? "?" : t.TryGetProperty("name", out var n) ? n.GetString() ?? "?" : "?";
