@@ -51,10 +51,10 @@ public class BoxSimulator : Panel
         var btnGo = new Button { Text = "DECODE → TRANSFER", Left = 700, Top = 5, Width = 170, Height = 25, BackColor = Color.FromArgb(140, 220, 255), ForeColor = Color.Black };
         btnGo.FlatStyle = FlatStyle.Flat;
         btnGo.Click += (_, _) => StartTransfer();
-        var btnWrap = new Button { Text = "CONTOH KODE", Left = 878, Top = 5, Width = 110, Height = 25, BackColor = Color.FromArgb(230, 230, 235), ForeColor = Color.Black };
-        btnWrap.FlatStyle = FlatStyle.Flat;
-        btnWrap.Click += (_, _) => _src.Text = "public class Boot {\r\n  static void Main() {\r\n    ulong magic = 0x414E44524F494421; // ANDROID!\r\n    while (true) ;\r\n  }\r\n}";
-        top.Controls.AddRange(new Control[] { title, _cmbMedia, btnGo, btnWrap });
+        var btnSample = new Button { Text = "CONTOH KODE", Left = 878, Top = 5, Width = 110, Height = 25, BackColor = Color.FromArgb(230, 230, 235), ForeColor = Color.Black };
+        btnSample.FlatStyle = FlatStyle.Flat;
+        btnSample.Click += (_, _) => _src.Text = "public class Boot {\r\n  static void Main() {\r\n    ulong magic = 0x414E44524F494421; // ANDROID!\r\n    while (true) ;\r\n  }\r\n}";
+        top.Controls.AddRange(new Control[] { title, _cmbMedia, btnGo, btnSample });
 
         _src = new RichTextBox { Dock = DockStyle.Top, Height = 130, BackColor = Color.FromArgb(24, 26, 34),
             ForeColor = Color.FromArgb(220, 235, 255), Font = new Font("Consolas", 10f), BorderStyle = BorderStyle.None };

@@ -78,8 +78,8 @@ public class HalMap : Panel
             var r = new Rectangle(x0, y, boxW, h);
             _boxes.Add(r);
             var layer = _layers[i];
-            using var br = new SolidBrush(Color.FromArgb(60, Hex(layer.Color1)));
-            using var pn = new Pen(Hex(layer.Color1), 2);
+            using var br = new SolidBrush(Color.FromArgb(60, Hex(layer.Color)));
+            using var pn = new Pen(Hex(layer.Color), 2);
             g.FillRoundedRectangle(br, r, 10);
             g.DrawRoundedRectangle(pn, r, 10);
             g.DrawString(layer.Name, fnt, Brushes.White, new RectangleF(r.X + 10, r.Y, r.Width - 16, r.Height), centre);
@@ -96,5 +96,5 @@ public class HalMap : Panel
         g.DrawString("permintaan turun ▼      data/kontrol naik ▲", hint, Brushes.DimGray, 14, 8);
     }
 
-    private record Layer(string Name, string Color1, string Text);
+    private record Layer(string Name, string Color, string Text);
 }

@@ -135,7 +135,6 @@ public static class SpecFetcher
         string key = GeminiKey.Load();
 
         var gem = new Dictionary<string, string>();
-        var s2i = new Dictionary<string, string>();
         string why = "";
 
         // 1. Google AI.
@@ -148,10 +147,10 @@ public static class SpecFetcher
         }
 
         // 2. ATLAS AI SERVER.
-        s2i = await FromAiServerAsync(device, hints);
+        var server = await FromAiServerAsync(device, hints);
 
         // 3. Yang lebih lengkap dipakai.
-        if (s2i.Count > gem.Count) return (s2i, "ATLAS AI SERVER :8095");
+        if (server.Count > gem.Count) return (server, "ATLAS AI SERVER :8095");
         // Ties go to Google AI, because the server result wins only when it is strictly larger.
         if (gem.Count > 0) return (gem, "Google AI sebagian");
 

@@ -245,10 +245,10 @@ public sealed class SpecSheet : Panel
                 if (row >= 0 && row < rowCount && need > _grid.RowStyles[row].Height)
                     _grid.RowStyles[row].Height = Math.Min(need, _rowH * 5);   // paling tinggi 5× tinggi baris
             }
-            int hRelayout = WrapH(_head.Text, _headF, _head.ClientSize.Width - _head.Padding.Horizontal) + _head.Padding.Vertical + 2;
+            int headNeed = WrapH(_head.Text, _headF, _head.ClientSize.Width - _head.Padding.Horizontal) + _head.Padding.Vertical + 2;
             // Header height stays between 26 and 50 px, enough for a name that wraps onto a second
             // line.
-            int wantHead = Math.Max(26, Math.Min(50, hRelayout));
+            int wantHead = Math.Max(26, Math.Min(50, headNeed));
             if (_root.RowStyles[0].Height != wantHead) _root.RowStyles[0].Height = wantHead;
         }
         finally { _fitting = false; }

@@ -1,9 +1,7 @@
 using System;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -146,9 +144,6 @@ namespace AtlasDecompiler
                 using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 long cap = Math.Min(maxBytes, fs.Length);
                 var buf = new byte[8 * 1024 * 1024];
-                // ASCII decoding maps bytes 0–127 straight to chars, and bytes above 127 become
-                // '?', so only plain ASCII markers can match.
-                var asciiEnc = Encoding.ASCII; // byte→char identity 0-127
                 long consumed = 0;
                 while (consumed < cap)
                 {
@@ -156,7 +151,9 @@ namespace AtlasDecompiler
                     // maxBytes is ever read even when the file is longer.
                     int n = fs.Read(buf, 0, (int)Math.Min(buf.Length, cap - consumed));
                     if (n <= 0) break;
-                    string txt = asciiEnc.GetString(buf, 0, n);
+                    // ASCII decoding maps bytes 0–127 straight to chars, and bytes above 127 become
+                    // '?', so only plain ASCII markers can match.
+                    string txt = Encoding.ASCII.GetString(buf, 0, n);
                     foreach (var (pat, _, _) in Marks)
                     {
                         // Matches that straddle two chunks are not counted, because each chunk is
