@@ -10,25 +10,31 @@ public class DumpJobTests : IClassFixture<DumpFixture>
     private static Label Status(MainForm f) => Ui.Get<Label>(f, "_status");
     private static string Ins(MainForm f) => Ui.Get<RichTextBox>(f, "_ins").Text;
 
+    /// <summary>Each text the status line showed: the spec fetch that ANALYZE starts may write over a job's last line.</summary>
+    private readonly List<string> _seen = new();
+    private bool Shown(string start) => Ui.Pump(() => _seen.Any(s => s.StartsWith(start)));
+
     /// <summary>Opens the main window with the dump in USER_AREA and the out folder set, runs the body.</summary>
     private void WithDump(Action<MainForm> body, bool analyze = true) => Ui.Run(() =>
     {
         using var f = new MainForm();
         f.Show();
+        Status(f).TextChanged += (_, _) => _seen.Add(Status(f).Text);
         Ui.Choose(f, ("USER_AREA", _dump.Image));
         Ui.Get<TextBox>(f, "_out").Text = Path.Combine(_dump.Dir, "out-" + Guid.NewGuid().ToString("N")[..6]);
         if (analyze)
         {
             Ui.Click(f, "ANALYZE");
-            Assert.True(Ui.Pump(() => Status(f).Text.StartsWith("BOOT MAP terisi")), Status(f).Text);
+            Assert.True(Shown("BOOT MAP terisi"), Status(f).Text);
         }
         body(f);
     });
 
-    private static void Run(MainForm f, string button, string done)
+    private void Run(MainForm f, string button, string done)
     {
+        _seen.Clear();
         Ui.Click(f, button);
-        Assert.True(Ui.Pump(() => Status(f).Text.StartsWith(done)), Status(f).Text);
+        Assert.True(Shown(done), Status(f).Text);
     }
 
     [Fact]
@@ -42,7 +48,7 @@ public class DumpJobTests : IClassFixture<DumpFixture>
         Assert.Contains(stages, s => s.Found && s.Region == "preloader" && s.Name.Contains("PRELOADER"));
         Assert.Contains(stages, s => s.Found && s.Region == "boot" && s.Name.StartsWith("BOOT.IMG"));
         Assert.Matches(@"MEDIATEK \(\d+% keyakinan — chip", Ui.Get<Label>(boot, "_note").Text);
-        Assert.Equal("BOOT MAP terisi: MEDIATEK (mt6765) — 5 region.", Status(f).Text);
+        Assert.Contains("BOOT MAP terisi: MEDIATEK (mt6765) — 5 region.", _seen);
     });
 
     [Theory]
@@ -69,7 +75,7 @@ public class DumpJobTests : IClassFixture<DumpFixture>
         typeof(Control).GetMethod("OnMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)!
             .Invoke(boot, new object[] { new MouseEventArgs(MouseButtons.Left, 1, box.X + 5, box.Y + 5, 0) });
         Assert.Equal("system", Ui.Get<ComboBox>(f, "_region").Text);
-        Assert.True(Ui.Pump(() => Status(f).Text.StartsWith("info selesai")));
+        Assert.True(Shown("info selesai"));
         Assert.Contains("[system] ext4 superblock", Ins(f));
         Ui.Click(boot, "TUTUP");
     });
