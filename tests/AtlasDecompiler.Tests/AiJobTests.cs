@@ -49,10 +49,10 @@ public class AiJobTests : IClassFixture<AiServerFixture>
     public void IdentifyFailsForADumpWithNoPropsAndNoBrand() => Ui.Run(() =>
     {
         var blob = Path.Combine(Directory.CreateDirectory(Path.Combine(Ui.Home, "plain")).FullName, "blob.bin");
-        File.WriteAllBytes(blob, new byte[4096]);
+        File.WriteAllBytes(blob, new byte[8 << 20]);
         using var f = Open(blob);
         Ui.Click(Ui.Get<VisualTab>(f, "_vis"), "🔍 IDENTIFIKASI");
-        // The dump is read off the UI thread: the click returns before the scan shows anything.
+        // The dump is read off the UI thread: the click returns before the 8 MB scan shows anything.
         Assert.DoesNotContain("[sniff dump]", Ins(f));
         Assert.True(Ui.Pump(() => Status(f).Text.StartsWith("Identifikasi gagal")), Status(f).Text);
     });
